@@ -8,6 +8,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using Control = System.Windows.Forms.Control;
+using View = Autodesk.Revit.DB.View;
 
 namespace VelreRel
 {
@@ -36,6 +38,11 @@ namespace VelreRel
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             UIDocument uidoc = data.Application.ActiveUIDocument;
             if (uidoc == null) { message = "Open a project first."; return Result.Failed; }
             Document doc = uidoc.Document;

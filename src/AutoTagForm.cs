@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
+using Control = System.Windows.Forms.Control;
 
 namespace VelreRel
 {

@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Control = System.Windows.Forms.Control;
 
 namespace VelreRel
 {

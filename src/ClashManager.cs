@@ -41,6 +41,11 @@ namespace VelreRel
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
+            return ExecuteLicensed(commandData, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
             var uiapp = commandData.Application;
             var uidoc = uiapp.ActiveUIDocument;
             if (uidoc == null || uidoc.Document.IsFamilyDocument)

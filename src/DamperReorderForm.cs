@@ -6,6 +6,7 @@ using Autodesk.Revit.DB;
 using CheckBox = System.Windows.Forms.CheckBox;
 using ComboBox = System.Windows.Forms.ComboBox;
 using Control = System.Windows.Forms.Control;
+using Form = System.Windows.Forms.Form;
 using GroupBox = System.Windows.Forms.GroupBox;
 using TextBox = System.Windows.Forms.TextBox;
 using View = Autodesk.Revit.DB.View;

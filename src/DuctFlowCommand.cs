@@ -437,6 +437,11 @@ namespace VelreRel
         {
             // Checked before anything else is read.
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             UIDocument uidoc = data.Application.ActiveUIDocument;
             if (uidoc == null) { message = "Open a project first."; return Result.Failed; }
             doc = uidoc.Document;
@@ -518,7 +523,7 @@ namespace VelreRel
                 td.AllowCancellation = true;
                 TaskDialogResult r = td.Show();
                 if (r != TaskDialogResult.CommandLink3) return r == TaskDialogResult.CommandLink1;
-                try { Process.Start("notepad.exe", new[] { rpt }); } catch { }
+                try { Process.Start("notepad.exe", "\"" + rpt + "\""); } catch { }
             }
         }
 

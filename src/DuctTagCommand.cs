@@ -70,6 +70,11 @@ namespace VelreRel
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             UIDocument uidoc = data.Application.ActiveUIDocument;
             if (uidoc == null) { message = "Open a project first."; return Result.Failed; }
             doc = uidoc.Document; view = doc.ActiveView;

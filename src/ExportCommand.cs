@@ -24,6 +24,11 @@ namespace VelreRel
             // Stops before the document is read when the licence check fails.
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
 
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             Document doc = data.Application.ActiveUIDocument.Document;
             List<string> notes = new List<string>();
 

@@ -534,6 +534,11 @@ namespace VelreRel
         {
             // Checked before the document is touched, so a failed check changes nothing.
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             UIDocument uidoc = data.Application.ActiveUIDocument;
             if (uidoc == null)
             {

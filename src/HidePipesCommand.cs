@@ -26,6 +26,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using View = Autodesk.Revit.DB.View;
 
 namespace VelreRel
 {
@@ -78,6 +79,11 @@ namespace VelreRel
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             UIApplication uiapp = data.Application;
             UIDocument uidoc = uiapp.ActiveUIDocument;
             if (uidoc == null) { message = "Open a project first."; return Result.Failed; }

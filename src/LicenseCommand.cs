@@ -6,6 +6,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using OBNEVAN.Licensing;
 using Color = System.Drawing.Color;
+using Control = System.Windows.Forms.Control;
 using Form = System.Windows.Forms.Form;
 using TextBox = System.Windows.Forms.TextBox;
 
@@ -140,7 +141,7 @@ namespace VelreRel
             LicenseState st = ObnevanLicense.Check(_s, out tok);
             // NeedsRefresh still counts as activated, so the fields stay locked and Release stays
             // available.
-            bool activated = st == LicenseState.Verified || st == LicenseState.NeedsRefresh;
+            bool activated = st == LicenseState.Valid || st == LicenseState.NeedsRefresh;
             // Pending needs a stored secret as well as the "pending" status.
             bool pending = !activated && !string.IsNullOrEmpty(_s.Secret) && _s.Status == "pending";
 

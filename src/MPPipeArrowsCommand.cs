@@ -9,7 +9,9 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
+using Control = System.Windows.Forms.Control;
 using TaskDialog = Autodesk.Revit.UI.TaskDialog;
+using View = Autodesk.Revit.DB.View;
 
 namespace VelreRel
 {
@@ -107,6 +109,11 @@ namespace VelreRel
         {
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
 
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             UIDocument uiDoc = data.Application.ActiveUIDocument;
             if (uiDoc == null) { message = "Open a project first."; return Result.Failed; }
             doc = uiDoc.Document;

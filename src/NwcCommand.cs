@@ -32,6 +32,11 @@ namespace VelreRel
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
             if (!ObnevanLicense.EnsureLicensed()) return Result.Cancelled;
+            return ExecuteLicensed(data, ref message, elements);
+        }
+
+        internal Result ExecuteLicensed(ExternalCommandData data, ref string message, ElementSet elements)
+        {
             Document doc = data.Application.ActiveUIDocument.Document;
             List<string> exporterNotes = new List<string>();
 

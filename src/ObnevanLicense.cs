@@ -343,7 +343,7 @@ namespace VelreRel
             }
             // Only usable states are downgraded. OfflineTooLong then makes EnsureLicensed try a
             // refresh.
-            if (clockGuard && (state == LicenseState.Good || state == LicenseState.NeedsRefresh) && ClockWentBack(s))
+            if (clockGuard && (state == LicenseState.Valid || state == LicenseState.NeedsRefresh) && ClockWentBack(s))
             {
                 return LicenseState.OfflineTooLong;
             }
@@ -358,7 +358,7 @@ namespace VelreRel
                 Saved s = Load();
                 LicenseToken t;
                 LicenseState state = Check(s, out t);
-                if (state == LicenseState.Good)
+                if (state == LicenseState.Valid)
                 {
                     Touch(s);
                     return true;
@@ -401,8 +401,8 @@ namespace VelreRel
                 // The form saves through Save, so the result is read back from disk.
                 s = Load();
                 state = Check(s, out t);
-                // After the form, only Good and NeedsRefresh let the add-in run.
-                if (state != LicenseState.Good && state != LicenseState.NeedsRefresh)
+                // After the form, only Valid and NeedsRefresh let the add-in run.
+                if (state != LicenseState.Valid && state != LicenseState.NeedsRefresh)
                 {
                     return false;
                 }
@@ -549,7 +549,7 @@ namespace VelreRel
                 // Checked without the clock guard, so a token issued ahead of this PC's clock is
                 // still accepted; the seen time is set from its issue time right after.
                 LicenseState state = Check(s, out t, false);
-                if (state == LicenseState.Good || state == LicenseState.NeedsRefresh)
+                if (state == LicenseState.Valid || state == LicenseState.NeedsRefresh)
                 {
                     // Also written to the registry, which is not rolled back if the save below
                     // fails.

@@ -4,6 +4,10 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
+using Color = System.Drawing.Color;
+using Control = System.Windows.Forms.Control;
+using Form = System.Windows.Forms.Form;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace VelreRel;
 

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
+using Color = System.Drawing.Color;
+using Form = System.Windows.Forms.Form;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace VelreRel
 {
