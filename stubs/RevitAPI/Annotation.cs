@@ -353,9 +353,21 @@ namespace Autodesk.Revit.DB
 
         internal override void Write(JObject o)
         {
+            if (DimLine == null) return;
             o["lineOrigin"] = Model.Arr(DimLine.Origin); o["lineDir"] = Model.DirArr(DimLine.Direction);
             o["values"] = Segs.Count > 0 ? new JArray(Segs.Select(s => Math.Round(s.Val * Model.MmPerFt, 3))) : new JArray(Math.Round((Value ?? 0) * Model.MmPerFt, 3));
-            o["refs"] = new JArray(Refs.Select(r => new JArray(r.ElementId.Value, r.FaceIndex)));
+            o["pos"] = new JArray(Pos.Select(x => Math.Round(x * Model.MmPerFt, 3)));
+            if (Refs.Count > 0) o["refs"] = new JArray(Refs.Select(r => new JArray(r.ElementId.Value, r.FaceIndex)));
+        }
+        /// <summary>A dimension from the file: its line ("lineOrigin", "lineDir") and reference positions along it ("pos", mm); the references themselves are not read.</summary>
+        internal override void Read(JObject o)
+        {
+            if (o["lineOrigin"] == null || o["pos"] == null) return;
+            DimLine = Line.CreateUnbound(Model.Pt(o["lineOrigin"]), Model.Dir(o["lineDir"]));
+            Pos = o["pos"].Select(Model.Len).ToList();
+            if (Pos.Count > 2)
+                for (int i = 0; i + 1 < Pos.Count; i++)
+                    Segs.Add(new DimensionSegment { Dim = this, Ix = i, Val = Pos[i + 1] - Pos[i], Org = At((Pos[i] + Pos[i + 1]) / 2), TextPos = At((Pos[i] + Pos[i + 1]) / 2) });
         }
     }
 
@@ -363,7 +375,10 @@ namespace Autodesk.Revit.DB
 
     public abstract class CurveElement : Element
     {
-        public Curve GeometryCurve { get { return (Loc as LocationCurve)?.C; } }
+        public Curve GeometryCurve
+        {
+            get { var c = (Loc as LocationCurve)?.C; if (c != null && c.Reference == null) c.Reference = new Reference(this) { Geo = c }; return c; }
+        }
         public GraphicsStyle LineStyle { get; set; }
     }
 

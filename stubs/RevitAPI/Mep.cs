@@ -226,6 +226,14 @@ namespace Autodesk.Revit.DB
         internal double Radius() { return Round ? D / 2 : 0; }
         internal void SetRadius(double r) { D = r * 2; }
         internal XYZ End(int i) { return ((LocationCurve)Loc).C.GetEndPoint(i); }
+        /// <summary>The centre line, in the geometry with a reference a dimension can measure from.</summary>
+        internal Line CentreLine()
+        {
+            if (!(Loc is LocationCurve) || End(0).DistanceTo(End(1)) < 1e-9) return null;
+            var l = Line.CreateBound(End(0), End(1));
+            l.Reference = new Reference(this) { Geo = l };
+            return l;
+        }
         internal void SetEnd(int i, XYZ p)
         {
             var lc = (LocationCurve)Loc;

@@ -17,7 +17,8 @@
 // Lengths and points are millimetres; angles degrees. Each element has "id", "class" (a type of
 // this stand-in, default "Element") and may have "cat" (a BuiltInCategory name or number), "name",
 // "type", "level", "view" (owner view), "point" + "rotation", "line", "box" ([[min],[max]] around
-// its point), "params". Plain parameter values are stored as given (numbers as doubles, strings as
+// its point), "params", "entities" (extensible storage: { "<schema guid>": { "schema": name,
+// "fields": { field: value } } }; a schema the session lacks is made from it). Plain parameter values are stored as given (numbers as doubles, strings as
 // text, booleans as 0/1); an object { "v": value, "unit": "mm"|"m"|"L/s"|"airL/s"|"m/s"|"deg",
 // "ro": true, "int": true, "id": true } sets the unit the value is written in, a read-only flag
 // or an integer or element-id value. Kind-specific keys are read by each kind (see its Read).
@@ -106,6 +107,22 @@ namespace Autodesk.Revit.DB
             if (o["point"] != null) e.Loc = new LocationPoint { Owner = e, P = Pt(o["point"]), Rot = ((double?)o["rotation"] ?? 0) * Math.PI / 180 };
             else if (o["line"] != null) e.Loc = new LocationCurve { Owner = e, C = Line.CreateBound(Pt(o["line"][0]), Pt(o["line"][1])) };
             if (o["box"] != null) { e.BoxMin = Pt(o["box"][0]); e.BoxMax = Pt(o["box"][1]); }
+            if (o["entities"] is JObject ens)
+                foreach (var p in ens.Properties())
+                {
+                    var g = new Guid(p.Name); var fs = p.Value["fields"] as JObject ?? new JObject();
+                    var sc = ExtensibleStorage.Schema.Lookup(g);
+                    if (sc == null)
+                    {
+                        var sb = new ExtensibleStorage.SchemaBuilder(g).SetSchemaName((string)p.Value["schema"] ?? "");
+                        foreach (var f in fs.Properties())
+                            sb.AddSimpleField(f.Name, f.Value.Type == JTokenType.Integer ? typeof(int) : f.Value.Type == JTokenType.Float ? typeof(double) : f.Value.Type == JTokenType.Boolean ? typeof(bool) : typeof(string));
+                        sc = sb.Finish();
+                    }
+                    var en = new ExtensibleStorage.Entity(sc);
+                    foreach (var f in fs.Properties()) { var fd = sc.GetField(f.Name); en.Values[f.Name] = fd != null ? f.Value.ToObject(fd.ValueType) : f.Value.ToObject<object>(); }
+                    e.Entities[g] = en;
+                }
         }
 
         internal static long DefaultCat(Element e)
@@ -195,6 +212,10 @@ namespace Autodesk.Revit.DB
             if (e.Loc is LocationPoint lp) { o["point"] = Arr(lp.P); o["rotation"] = Math.Round(lp.Rot * 180 / Math.PI, 9); }
             if (e.Loc is LocationCurve lc) o["line"] = new JArray(Arr(lc.C.GetEndPoint(0)), Arr(lc.C.GetEndPoint(1)));
             e.Write(o);
+            if (e.Entities.Count > 0)
+                o["entities"] = new JObject(e.Entities.Select(kv => new JProperty(kv.Key.ToString(), new JObject
+                { ["schema"] = kv.Value.Schema?.SchemaName ?? "", ["fields"] = new JObject(kv.Value.Values.Select(f => new JProperty(f.Key, JToken.FromObject(f.Value)))) })));
+            else o.Remove("entities");
             var ps = new JObject();
             foreach (var p in e.Params.Where(x => !(x.Definition is InternalDefinition)))
             {
