@@ -65,6 +65,13 @@ namespace VelreRel
 
         public int ViewsDone, DimsMade, OnLines, Failed, OldRemoved;
         public bool Stopped;
+        /// <summary>
+        /// AUTO DIM PARTS (AutoDimPartsEngine): one chain across each bundle, near its column or at
+        /// its middle; faces ranked column, structural wall, wall; pieces shorter than MinLen (feet)
+        /// left out.
+        /// </summary>
+        internal bool Parts;
+        internal double MinLen;
 
         Autodesk.Revit.DB.View view;
         bool isSection;
@@ -252,7 +259,8 @@ namespace VelreRel
                         if (Math.Abs(n.Z) > 0.01) continue;
                         faces.Add(new VFace { N = n, O = ToF(r.Item2),
                             Pts = r.Item3.Select(ToF).ToList(), Ref = r.Item4,
-                            Link = src.Link, St = st, Beam = beam, Info = info });
+                            Link = src.Link, St = st, Beam = beam, Info = info,
+                            Rank = CatId(el) == (long)BuiltInCategory.OST_StructuralColumns ? 2 : el is Wall ? (st ? 1 : 0) : -1 });
                     }
                 }
             }
@@ -297,7 +305,7 @@ namespace VelreRel
                 else if (useZ && !(z0 - 0.05 <= ZC && ZC <= z1 + 0.05)) continue;
                 var ne = new Ent { C = c, IsWall = true, WRef = f.Ref,
                     Link = f.Link, Struct = f.St, Info = f.Info,
-                    Dist = (int)Math.Round(gap / MM), BLo = lop, BHi = hip };
+                    Dist = (int)Math.Round(gap / MM), BLo = lop, BHi = hip, Rank = f.Rank };
                 if (side == "lo") { if (f.St) { if (loS == null || c > loS.C) loS = ne; }
                     else { if (loA == null || c > loA.C) loA = ne; } }
                 else { if (f.St) { if (hiS == null || c < hiS.C) hiS = ne; }
@@ -312,6 +320,18 @@ namespace VelreRel
         void WallsFor(List<VFace> faces, XYZ A, XYZ B, double cmin, double cmax,
                       double olo, double ohi, out Ent lo, out Ent hi)
         {
+            if (Parts) {
+                // per side: a structural column face, else a structural wall, else a wall; each
+                // at the cut height first, then at any height
+                lo = hi = null;
+                foreach (int rank in new[] { 2, 1, 0 })
+                    foreach (bool useZ in new[] { true, false }) {
+                        Ent l2, h2;
+                        FindWalls(faces.Where(f => f.Rank == rank).ToList(), A, B, cmin, cmax, olo, ohi, useZ, out l2, out h2);
+                        lo = lo ?? l2; hi = hi ?? h2;
+                    }
+                return;
+            }
             FindWalls(faces, A, B, cmin, cmax, olo, ohi, true, out lo, out hi);
             // A second search at any height can fill a missing side or replace an architectural
             // side by a structural one. It never replaces a structural side.
@@ -1344,6 +1364,7 @@ namespace VelreRel
                             R = p.Diameter / 2, Dia = dia }); continue; }
                 // Ang is folded into 0 to 90 degrees, so a direction and its perpendicular share a
                 // value. -30 degrees gives (-30 % 90 + 90) % 90 = 60, the same as 60 degrees.
+                if (len < MinLen) continue;   // parts: a piece shorter than the limit is left out
                 if (CurveInCrop(s, e)) P.Add(new PipeRec { El = p, Crv = l, Sf = s, Ef = e,
                     Dx = dx / len, Dy = dy / len, L = len,
                     Ang = (Math.Atan2(dy, dx) * 180 / Math.PI % 90 + 90) % 90 });
@@ -1423,6 +1444,7 @@ namespace VelreRel
                         po.Max(q => q.X) + MAXD, po.Max(q => q.Y) + MAXD);
                     for (int dir = 0; dir < 2; dir++) {
                         bool du = (dir == 0);
+                        if (Parts && du) continue;   // parts: only the chain across the bundle
                         XYZ A = du ? U : V, B = du ? V : U;
                         // Direction U measures positions along U, so its references are the pipes
                         // running along V plus the skew ones near V. Pipes along U only decide
@@ -1444,6 +1466,12 @@ namespace VelreRel
                         // is offset from their outer ends.
                         double parLo = psb.Count > 0 ? psb.Min() : (du ? vMin : uMin);   // no pipes along:
                         double parHi = psb.Count > 0 ? psb.Max() : (du ? vMax : uMax);   // the group's extent
+                        if (Parts) {
+                            // across the bundle: beside the column it starts from, else at its
+                            // middle; Place then looks for the clearest spot from there
+                            var col = new[] { lo, hi }.FirstOrDefault(w => w != null && w.Rank == 2);
+                            parLo = parHi = col != null ? Math.Max(uMin, Math.Min(uMax, (col.BLo + col.BHi) / 2)) : (uMin + uMax) / 2;
+                        }
                         DoChain("   Group " + gi + " " + (du ? hv : vv),
                             A, B, lo, hi, entries, gf, parLo, parHi, du);
                     }
@@ -1563,7 +1591,9 @@ namespace VelreRel
             public double[] X = new double[4]; public double[] Y = new double[4]; }
         class Src { public Document Doc; public Transform T; public RevitLinkInstance Link; public bool IsSe; }
         class VFace { public XYZ N, O; public List<XYZ> Pts; public Reference Ref;
-            public RevitLinkInstance Link; public bool St, Beam; public string Info; }
+            public RevitLinkInstance Link; public bool St, Beam; public string Info;
+            /// <summary>For AUTO DIM PARTS: 2 structural column, 1 structural wall, 0 wall, -1 other.</summary>
+            public int Rank; }
         class Cand { public string Label; public Reference Ref; }
         class Ent
         {
@@ -1573,7 +1603,7 @@ namespace VelreRel
             /// </summary>
             public double C; public bool IsWall; public Reference WRef;
             public RevitLinkInstance Link; public bool Struct; public string Info;
-            public int Dist; public double BLo, BHi;
+            public int Dist, Rank; public double BLo, BHi;
             public bool Skew, Hidden; public double PtB;
             public Cand Chosen;
             public List<KeyValuePair<Element, Line>> Alts = new List<KeyValuePair<Element, Line>>();
