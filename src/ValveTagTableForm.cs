@@ -18,8 +18,14 @@ namespace VelreRel
         internal ValveTagTableForm(List<ValveTagCommand.Row> rows,
             List<KeyValuePair<FamilyInstance, string>> skipped,
             ValveTagSettings s, View view)
+            : this(rows.ConvertAll(r => new[] { ValveTagCommand.FamName(r.El), r.How, r.Tag }), skipped,
+                ValveTagCommand.SizeSources[s.SizeSource], s.Param, view, "Valve Tagging", "valve(s)") { }
+
+        /// <summary>The table itself, shared with the dampers' twin: rows of family, size and tag.</summary>
+        internal ValveTagTableForm(List<string[]> rows, List<KeyValuePair<FamilyInstance, string>> skipped,
+            string sizeSource, string param, View view, string title, string noun)
         {
-            Text = "VelreRel - Valve Tagging";
+            Text = "VelreRel - " + title;
             FormBorderStyle = FormBorderStyle.FixedSingle;
             StartPosition = FormStartPosition.CenterScreen;
             MaximizeBox = MinimizeBox = false;
@@ -37,15 +43,15 @@ namespace VelreRel
             };
             lv.SetBounds(12, 12, 716, 440);
             lv.Columns.Add("Family", 250);
-            // s.SizeSource must be a valid index into SizeSources, or building the header throws.
-            lv.Columns.Add("Size  (by " + ValveTagCommand.SizeSources[s.SizeSource] + ")", 270);
-            lv.Columns.Add(s.Param, 170);
+            // The caller's size source must be a valid index into its SizeSources, or building the header throws.
+            lv.Columns.Add("Size  (by " + sizeSource + ")", 270);
+            lv.Columns.Add(param, 170);
 
             foreach (var row in rows)
             {
-                var it = new ListViewItem(ValveTagCommand.FamName(row.El));
-                it.SubItems.Add(row.How);
-                it.SubItems.Add(row.Tag);
+                var it = new ListViewItem(row[0]);
+                it.SubItems.Add(row[1]);
+                it.SubItems.Add(row[2]);
                 lv.Items.Add(it);
             }
             // Skipped valves go last so they sit below all tagged rows; their size column carries
@@ -64,7 +70,7 @@ namespace VelreRel
             var info = new Label
             {
                 ForeColor = Color.Gray,
-                Text = rows.Count + " valve(s) in '" + s.Param + "'" +
+                Text = rows.Count + " " + noun + " in '" + param + "'" +
                        (skipped.Count > 0 ? "   ·   " + skipped.Count + " skipped" : "") +
                        "   ·   close this to choose Save or Cancel."
             };
@@ -79,8 +85,8 @@ namespace VelreRel
             AcceptButton = btnBack;
             CancelButton = btnBack;
 
-            ObnevanTheme.Apply(this, "Valve Tagging - table",
-                view.Name + "   ·   1:" + view.Scale + "   ·   " + rows.Count + " valve(s)");
+            ObnevanTheme.Apply(this, title + " - table",
+                view.Name + "   ·   1:" + view.Scale + "   ·   " + rows.Count + " " + noun);
         }
     }
 }
