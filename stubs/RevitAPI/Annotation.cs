@@ -359,7 +359,16 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SpotDimension : Dimension { }
+    /// <summary>A spot elevation or slope: from the model file, its text box is "box" around its "point".</summary>
+    public class SpotDimension : Dimension
+    {
+        internal override List<XYZ> BoxPoints()
+        {
+            if (!(Loc is LocationPoint lp)) return base.BoxPoints();
+            return Solid.BoxCorners(BoxMin ?? new XYZ(-0.5, -0.5, 0), BoxMax ?? new XYZ(0.5, 0.5, 0)).Select(c => lp.P + c).ToList();
+        }
+        internal override void Write(JObject o) { if (DimLine != null) base.Write(o); }
+    }
 
     public abstract class CurveElement : Element
     {
