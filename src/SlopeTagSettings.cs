@@ -9,8 +9,7 @@ namespace VelreRel
 {
     /// <summary>
     /// Options for tagging sloped pipes of the model itself, kept as key=value lines in a small
-    /// text file
-    /// under the user's application data folder.
+    /// text file under the user's application data folder.
     /// </summary>
     public class SlopeTagSettings
     {
