@@ -16,13 +16,13 @@ namespace VelreRel.Tests
   { 'id': 21, 'class': 'FamilySymbol', 'cat': 'OST_PipeTags', 'family': 'Pipe Slope Tag', 'name': 'Above Right', 'labelBox': [-6, 1, 6, 4] },
   { 'id': 22, 'class': 'FamilySymbol', 'cat': 'OST_PipeTags', 'family': 'Pipe Slope Tag', 'name': 'Above Left', 'labelBox': [-6, 1, 6, 4] },
   { 'id': 23, 'class': 'FamilySymbol', 'cat': 'OST_PipeTags', 'family': 'Pipe Slope Tag', 'name': 'Below Right', 'labelBox': [-6, -4, 6, -1] },
-  { 'id': 24, 'class': 'FamilySymbol', 'cat': 'OST_PipeTags', 'family': 'Pipe Slope Tag', 'name': 'Below Left', 'labelBox': [-6, -4, 6, -1] },
-  { 'id': 30, 'class': 'PipeType', 'name': 'Standard' },
-  { 'id': 40, 'class': 'PipingSystemType', 'name': 'Sanitary', 'abbreviation': 'SP', 'classification': 'Sanitary' },
-  { 'id': 41, 'class': 'PipingSystemType', 'name': 'Cold Water', 'abbreviation': 'DCW', 'classification': 'DomesticColdWater' },";
+  { 'id': 24, 'class': 'FamilySymbol', 'cat': 'OST_PipeTags', 'family': 'Pipe Slope Tag', 'name': 'Below Left', 'labelBox': [-6, -4, 6, -1] },";
 
         // P1 SP 3 m at 1 % falling to +X; P2 flat; P3 5 %; P4 0.5 m at 1 %; P5 vertical; P6 DCW 1 %.
-        const string Pipes = @"
+        internal const string Pipes = @"
+  { 'id': 30, 'class': 'PipeType', 'name': 'Standard' },
+  { 'id': 40, 'class': 'PipingSystemType', 'name': 'Sanitary', 'abbreviation': 'SP', 'classification': 'Sanitary' },
+  { 'id': 41, 'class': 'PipingSystemType', 'name': 'Cold Water', 'abbreviation': 'DCW', 'classification': 'DomesticColdWater' },
   { 'id': 100, 'class': 'Pipe', 'type': 30, 'level': 1, 'system': 40, 'diameter': 100, 'line': [[0,0,3000],[3000,0,2970]] },
   { 'id': 101, 'class': 'Pipe', 'type': 30, 'level': 1, 'system': 40, 'diameter': 100, 'line': [[0,1000,3000],[3000,1000,3000]] },
   { 'id': 102, 'class': 'Pipe', 'type': 30, 'level': 1, 'system': 40, 'diameter': 100, 'line': [[0,2000,3000],[3000,2000,2850]] },
