@@ -59,6 +59,10 @@ namespace VelreRel
             string t = Norm(tag);
             if (t.Length == 0) return null;
             if (table.ContainsKey(t)) return t;
+            // An annotation after the name ("FCU-AV (CON.A)", "FCU-B/CON") is cut off first, so
+            // its letters cannot touch the key once Norm has dropped the brackets.
+            string head = Norm(Regex.Split(tag, @"[(\[{/,;]")[0]);
+            if (head.Length > 0) t = head;
             // 優先採用字母較長者（AA 勝於 A），避免短代號先吃掉長代號
             foreach (string key in table.Keys.OrderByDescending(x => x.Length).ThenBy(x => x, StringComparer.Ordinal))
             {
