@@ -246,7 +246,7 @@ namespace VelreRel
             catch { }
             try
             {
-                var s = p.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM_TRADITIONAL);
+                var s = p.get_Parameter(BuiltInParameter.RBS_CALCULATED_SIZE);
                 // When neither parameter can be read, the key is "?", so all such risers of one
                 // stack share one tag.
                 if (s != null && s.HasValue) return s.AsString() ?? "?";
@@ -525,13 +525,14 @@ namespace VelreRel
             foreach (var e in equips) add(e, 0, null);
             foreach (var a in access) add(a, 0, null);
 
-            // "delete" also removes the remaining tags of taggable elements in the view.
+            // "delete" also removes the remaining tags of taggable elements in the view (with a
+            // selection, of the selected ones only).
             if (s.Existing == "delete")
                 foreach (var kv in tagOf.OrderBy(k => k.Key))
                 {
                     Element e;
                     // Tags already queued by add are not queued twice.
-                    if (tagElem.TryGetValue(kv.Key, out e) && Taggable(e) && !toDelete.Contains(kv.Value.Id))
+                    if (tagElem.TryGetValue(kv.Key, out e) && Taggable(e) && (picked.Count == 0 || picked.Any(p => Id(p.Id) == kv.Key)) && !toDelete.Contains(kv.Value.Id))
                         toDelete.Add(kv.Value.Id);
                 }
 

@@ -64,7 +64,7 @@ namespace VelreRel
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = MinimizeBox = false;
-            ClientSize = new Size(660, 630);
+            ClientSize = new Size(660, 652);
             Font = new Font("Segoe UI", 9F);
 
             // The groups stack down the form: tag types at 12–162, layout at 172–490 and pipes at

@@ -155,8 +155,9 @@ namespace VelreRel
         public static bool Cross(V2 p1, V2 p2, V2 p3, V2 p4)
         {
             double d1 = Cr(p3, p4, p1), d2 = Cr(p3, p4, p2), d3 = Cr(p1, p2, p3), d4 = Cr(p1, p2, p4);
-            // A zero side counts as negative, so collinear segments never cross.
-            return (d1 > 0) != (d2 > 0) && (d3 > 0) != (d4 > 0);
+            // A zero side is no crossing, so segments in line or only touching (as the two legs
+            // of one leader do at its elbow) never cross.
+            return d1 * d2 < 0 && d3 * d4 < 0;
         }
 
         /// <summary>
