@@ -42,7 +42,8 @@ namespace Autodesk.Revit.DB
         public ModelPath GetWorksharingCentralModelPath() { return null; }
         public Units GetUnits() { return UnitsValue; }
         public View ActiveView { get { return Get(ActiveViewId) as View; } }
-        public ProjectInfo ProjectInformation { get { return All().OfType<ProjectInfo>().FirstOrDefault(); } }
+        /// <summary>The model's ProjectInfo element; a model file without one has an empty one, as every host model has it.</summary>
+        public ProjectInfo ProjectInformation { get { return All().OfType<ProjectInfo>().FirstOrDefault() ?? new ProjectInfo { Doc = this }; } }
         public ProjectLocation ActiveProjectLocation { get { return All().OfType<ProjectLocation>().FirstOrDefault() ?? new ProjectLocation { Doc = this }; } }
 
         public Element GetElement(ElementId id) { return id == null ? null : Get(id.Value); }
@@ -118,7 +119,10 @@ namespace Autodesk.Revit.DB
         }
         public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions o)
         {
-            return WriteExport(System.IO.Path.Combine(folder, name.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase) ? name : name + ".dwg"), "DWG", views);
+            name = name.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 4) : name;
+            // The host's DWG export also leaves a plot configuration file (.pcp) beside the drawing.
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, name + ".pcp"), "Stand-in plot configuration\n");
+            return WriteExport(System.IO.Path.Combine(folder, name + ".dwg"), "DWG", views);
         }
         public void Export(string folder, string name, NavisworksExportOptions o)
         {
