@@ -18,7 +18,8 @@
 // this stand-in, default "Element") and may have "cat" (a BuiltInCategory name or number), "name",
 // "type", "level", "view" (owner view), "point" + "rotation", "line", "box" ([[min],[max]] around
 // its point), "params", "entities" (extensible storage: { "<schema guid>": { "schema": name,
-// "fields": { field: value } } }; a schema the session lacks is made from it). Plain parameter values are stored as given (numbers as doubles, strings as
+// "fields": { field: value } } }; a schema the session lacks is made from it). Plain parameter
+// values are stored as given (numbers as doubles, strings as
 // text, booleans as 0/1); an object { "v": value, "unit": "mm"|"m"|"L/s"|"airL/s"|"m/s"|"deg",
 // "ro": true, "int": true, "id": true } sets the unit the value is written in, a read-only flag
 // or an integer or element-id value. Kind-specific keys are read by each kind (see its Read).
