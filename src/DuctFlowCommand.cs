@@ -1323,7 +1323,8 @@ namespace VelreRel
             {
                 if (ignored.Contains(q)) continue;
                 List<long> retNodes = retByEq[q];
-                DTree t = retTrees[retOf[retNodes[0]].Item2];
+                // An FCU may have several return trees: each node is looked up in its own.
+                Func<long, DTree> t = n => retTrees[retOf[n].Item2];
                 double sup = Get(eqSupply, q, 0.0);
                 double freshQ = Get(eqFresh, q, 0.0);
                 List<Tuple<long, long, string, double>> links;
@@ -1336,12 +1337,12 @@ namespace VelreRel
                 string what = "grilles / bell mouths";
                 if (outlets.Count == 0)
                 {
-                    outlets = retNodes.Where(n => t.Children[n].Count == 0 && openEnd.ContainsKey(n) && !t.Roots.Contains(n)).ToList();
+                    outlets = retNodes.Where(n => t(n).Children[n].Count == 0 && openEnd.ContainsKey(n) && !t(n).Roots.Contains(n)).ToList();
                     what = "OPEN duct ends (no grille found)";
                 }
                 if (outlets.Count == 0)
                 {
-                    outlets = retNodes.Where(n => t.Children[n].Count == 0 && !t.Roots.Contains(n)).ToList();
+                    outlets = retNodes.Where(n => t(n).Children[n].Count == 0 && !t(n).Roots.Contains(n)).ToList();
                     what = "duct ends (no grille found)";
                 }
                 // E.g. supply 200, fresh 60: net 140 over 4 grilles gives 35 each. One fresh

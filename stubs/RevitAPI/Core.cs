@@ -209,6 +209,8 @@ namespace Autodesk.Revit.DB
                 case StorageType.ElementId:
                     var id = AsElementId();
                     var e = Owner?.Doc?.GetElement(id);
+                    // Family and Type reads "Family: Type" where the type has a family name.
+                    if (e is ElementType ft && !string.IsNullOrEmpty(ft.FamilyName) && (Definition as InternalDefinition)?.BuiltInParameter == BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM) return ft.FamilyName + ": " + ft.Name;
                     return e != null ? e.Name : (id.Value < 0 ? "" : id.Value.ToString());
                 case StorageType.Double:
                     var spec = Definition.GetDataType();
