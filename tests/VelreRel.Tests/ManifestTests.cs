@@ -23,6 +23,9 @@ namespace VelreRel.Tests
                 Assert.True(t != null, n + " is not in VelreRel.dll");
                 Assert.True(typeof(IExternalCommand).IsAssignableFrom(t), n + " is no IExternalCommand");
             }
+            // and every command class of the assembly is offered by the manifest
+            var missing = asm.GetTypes().Where(t => typeof(IExternalCommand).IsAssignableFrom(t) && !t.IsAbstract && !names.Contains(t.FullName)).Select(t => t.FullName);
+            Assert.Empty(missing);
             var avail = addin.Root.Elements("AddIn").Select(a => (string)a.Element("AvailabilityClassName")).Where(x => x != null);
             foreach (var n in avail) Assert.True(typeof(IExternalCommandAvailability).IsAssignableFrom(asm.GetType(n)), n);
         }
