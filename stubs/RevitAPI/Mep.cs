@@ -343,6 +343,9 @@ namespace Autodesk.Revit.DB
             // family whose connector size follows its type does.
             var s = (t as FamilySymbol)?.Source?["size"];
             if (s != null) foreach (var c in Conns) if (c.ShapeValue == ConnectorProfileType.Round) c.RadiusValue = Model.Len(s) / 2;
+            // A type the host cannot place here ("error" on the symbol) fails the transaction's commit.
+            var err = (string)(t as FamilySymbol)?.Source?["error"];
+            if (err != null) Failures.Post(Doc, FailureSeverity.Error, err, Id);
         }
 
         internal override void Read(JObject o)
