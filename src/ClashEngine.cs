@@ -614,7 +614,9 @@ namespace VelreRel
             try { name = e.Name; } catch { }
             long id = HidePipesCommand.Id(e.Id);
             if (li == null) return new ClashItem { Id = id, Doc = "H", Disc = ShortCat(cat), Cat = cat, Name = name, K = "H:" + id };
-            string doc = ClashData.LinkId(li.Name);
+            // Keyed by the link's file name, as the report's path names it ("File.rvt"), so a scan
+            // finds the pairs the report already tracks.
+            string doc = ClashData.LinkId(li.Name.Split(new[] { " : " }, StringSplitOptions.None)[0]);
             // Two upper-case letters between "-MDL-" and "-" become the discipline. Otherwise it
             // is "LNK".
             Match m = Regex.Match(doc, "-MDL-([A-Z]{2})-");

@@ -95,6 +95,22 @@ namespace Autodesk.Revit.DB
             return d;
         }
 
+        /// <summary>Adds one element read as from the model file, with a fresh id (StandIn.Draw).</summary>
+        internal static Element AddElement(Document d, JObject o)
+        {
+            string kind = (string)o["class"] ?? "Element";
+            if (!Kinds.TryGetValue(kind, out var t)) throw new InvalidDataException("Unknown element class '" + kind + "'.");
+            var e = (Element)Activator.CreateInstance(t, true);
+            e.Doc = d; e.Source = o;
+            ReadBase(e, o);
+            e.Read(o);
+            d.Add(e);
+            o["id"] = e.IdValue;
+            ReadParams(e, o["params"] as JObject);
+            (e as IAfterLoad)?.AfterLoad(o);
+            return e;
+        }
+
         static void ReadBase(Element e, JObject o)
         {
             e.CatId = Cat(o["cat"]);

@@ -59,7 +59,8 @@ namespace Autodesk.Revit.UI
         public UIApplication(Autodesk.Revit.ApplicationServices.Application app) { Application = app; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get { return Active; } }
-        public IntPtr MainWindowHandle { get { return IntPtr.Zero; } }
+        /// <summary>The host's main window, which owns the add-in's modeless windows (StandIn.MainWindow).</summary>
+        public IntPtr MainWindowHandle { get { return StandIn.MainWindow.Handle; } }
         public event EventHandler<IdlingEventArgs> Idling;
         internal void RaiseIdling() { Idling?.Invoke(this, new IdlingEventArgs()); }
         /// <summary>Opens a model file and makes it the active document, its active view and selection as the file names them.</summary>
@@ -168,6 +169,16 @@ namespace Autodesk.Revit.UI
         internal static readonly List<IExternalEventHandler> Pending = new List<IExternalEventHandler>();
 
         public static ExternalCommandData CommandData(UIApplication app) { return new ExternalCommandData(app); }
+
+        [ThreadStatic] static System.Windows.Forms.Form main;
+        /// <summary>A hidden window standing for the host's main window (one per UI thread).</summary>
+        public static System.Windows.Forms.Form MainWindow
+        {
+            get { if (main == null || main.IsDisposed) main = new System.Windows.Forms.Form { Text = "Host", ShowInTaskbar = false }; return main; }
+        }
+
+        /// <summary>The user draws an element: one element given as in the model file (Model.cs), inside an open transaction.</summary>
+        public static Element Draw(Document doc, string json) { return Model.AddElement(doc, Newtonsoft.Json.Linq.JObject.Parse(json)); }
 
         /// <summary>One idle time of the host: raises Idling, then runs the external events raised since.</summary>
         public static void Idle(UIApplication app)
