@@ -669,7 +669,8 @@ namespace VelreRel
             {
                 IndependentTag tag = (IndependentTag)x.El;
                 tag.TagHeadPosition = head;
-                tag.SetLeaderEnd(x.Ref, x.Ends[0]);
+                // After the first placement with Attached on, the end stays on the element.
+                if (tag.LeaderEndCondition == LeaderEndCondition.Free) tag.SetLeaderEnd(x.Ref, x.Ends[0]);
                 tag.SetLeaderElbow(x.Ref, elbow);
             }
             else if (x.El is SpatialElementTag)
@@ -683,12 +684,12 @@ namespace VelreRel
             {
                 TextNote tn = (TextNote)x.El;
                 // Leaders are rebuilt from the recorded ends after Coord moves. All of them share
-                // one elbow, and the leader side follows the corner.
+                // one elbow, and the leader leaves on the side away from the corner, as the tags'.
                 tn.RemoveLeaders();
                 tn.Coord = head;
                 TextNoteLeaderTypes type = (s.Corner == "UL" || s.Corner == "LL")
-                    ? TextNoteLeaderTypes.TNLT_STRAIGHT_L
-                    : TextNoteLeaderTypes.TNLT_STRAIGHT_R;
+                    ? TextNoteLeaderTypes.TNLT_STRAIGHT_R
+                    : TextNoteLeaderTypes.TNLT_STRAIGHT_L;
                 foreach (XYZ end in x.Ends)
                 {
                     Leader L = tn.AddLeader(type);
