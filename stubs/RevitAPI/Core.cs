@@ -189,8 +189,10 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get { return ReadOnly; } }
-        public bool IsShared { get { return !(Definition is InternalDefinition); } }
-        public ElementId Id { get { return Definition is InternalDefinition i ? new ElementId((long)i.BuiltInParameter) : new ElementId((long)Definition.Name.GetHashCode()); } }
+        public bool IsShared { get { return Builtin == BuiltInParameter.INVALID; } }
+        /// <summary>The built-in parameter, or INVALID for a family, shared or project parameter.</summary>
+        internal BuiltInParameter Builtin { get { return ((InternalDefinition)Definition).BuiltInParameter; } }
+        public ElementId Id { get { return Builtin != BuiltInParameter.INVALID ? new ElementId((long)Builtin) : new ElementId((long)Definition.Name.GetHashCode()); } }
         internal object Raw { get { return Getter != null ? Getter() : Stored; } }
         public bool HasValue { get { var r = Raw; return r != null && !(r is string s && s.Length == 0 && StorageType != StorageType.String); } }
 

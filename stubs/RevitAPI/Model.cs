@@ -234,7 +234,7 @@ namespace Autodesk.Revit.DB
                 { ["schema"] = kv.Value.Schema?.SchemaName ?? "", ["fields"] = new JObject(kv.Value.Values.Select(f => new JProperty(f.Key, JToken.FromObject(f.Value)))) })));
             else o.Remove("entities");
             var ps = new JObject();
-            foreach (var p in e.Params.Where(x => !(x.Definition is InternalDefinition)))
+            foreach (var p in e.Params.Where(x => x.Builtin == BuiltInParameter.INVALID))
             {
                 JToken v;
                 switch (p.StorageType)
