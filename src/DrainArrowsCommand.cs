@@ -1037,7 +1037,10 @@ namespace VelreRel
                     if (starts.Count > 1)
                     {
                         double far = 0;
-                        foreach (long r1 in starts) foreach (long r2 in starts)
+                        // A fitting that meets a riser outside the view is a start too, but it
+                        // has no ends to measure from, so only pipe risers are measured.
+                        List<long> ends = starts.Where(r => N[r].IsPipe).ToList();
+                        foreach (long r1 in ends) foreach (long r2 in ends)
                         {
                             XYZ a1 = N[r1].A, a2 = N[r2].A;
                             far = Math.Max(far, Math.Sqrt((a1.X - a2.X) * (a1.X - a2.X) + (a1.Y - a2.Y) * (a1.Y - a2.Y)));
