@@ -350,7 +350,9 @@ namespace VelreRel
             try { Parameter p = e.get_Parameter(b); return p == null ? "" : (p.AsValueString() ?? p.AsString()) ?? ""; } catch { return ""; }
         }
 
-        private static string AbbrOf(Element e) { return Par(e, BuiltInParameter.RBS_SYSTEM_ABBREVIATION_PARAM).ToUpperInvariant(); }
+        // The same value the dialog lists: a pipe's system abbreviation (or its system type's), a
+        // fitting's or accessory's system abbreviation parameter.
+        private static string AbbrOf(Element e) { return (e is Pipe p ? SlopeTagCommand.Abbr(p) : Par(e, BuiltInParameter.RBS_DUCT_PIPE_SYSTEM_ABBREVIATION_PARAM)).ToUpperInvariant(); }
 
         internal static bool IsChw(Element e)
         {
