@@ -44,12 +44,14 @@ namespace VelreRel
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelreRel"); }
         }
 
-        // Server the add-in talks to.
+        // Server the add-in talks to. VELREREL_LICENSE_SERVER (e.g. http://127.0.0.1:8765, the
+        // stand-in in stubs/LicenseServer) points it elsewhere; unset or empty means DefaultServer.
         public static string Server
         {
             get
             {
-                return DefaultServer;
+                string env = Environment.GetEnvironmentVariable("VELREREL_LICENSE_SERVER");
+                return string.IsNullOrEmpty(env) ? DefaultServer : env.TrimEnd('/');
             }
         }
         public static readonly string DefaultServer = "https://activation-service.example";
