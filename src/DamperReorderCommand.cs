@@ -247,26 +247,32 @@ namespace VelreRel
         private bool AskSave(List<Row> rows, List<KeyValuePair<FamilyInstance, string>> skipped, List<DuctSize> sizes,
             DamperReorderSettings know, DamperReorderChoice chosen, int tagged, int failed, bool stoppedByShift, int otherLevel, View view, string reportPath)
         {
+            StringBuilder body = new StringBuilder();
+            body.AppendLine("Level " + chosen.LevelName + "   ·   written to '" + know.Param + "'");
+            body.AppendLine("Dampers tagged: " + tagged + (stoppedByShift ? "   (stopped with Shift)" : "") + (skipped.Count > 0 ? "   skipped: " + skipped.Count : "") + (failed > 0 ? "   failed: " + failed : ""));
+            foreach (DuctSize z in sizes)
+            {
+                List<Row> g = rows.Where(x => x.Size.Equals(z)).ToList();
+                if (g.Count > 0) body.AppendLine("   " + z.Label + " : " + g.Count + "   (" + g[0].Tag + " ...)");
+            }
+            if (otherLevel > 0) body.AppendLine("On other levels (not touched): " + otherLevel);
+            return AskKeep(Title, "Dampers numbered - keep the numbers?", body.ToString(), know.Param, reportPath,
+                () => { using (DamperReorderTableForm tab = new DamperReorderTableForm(rows, skipped, know, view)) { tab.ShowDialog(); } });
+        }
+
+        /// <summary>The keep-or-undo question, shared with the valve tagging: true only for "Save".</summary>
+        internal static bool AskKeep(string title, string instruction, string body, string param, string reportPath, Action showTable)
+        {
             // The table and report choices return to this dialog. Only "Save" keeps the numbers;
             // "Cancel", or closing the dialog, undoes them.
             while (true)
             {
-                StringBuilder body = new StringBuilder();
-                body.AppendLine("Level " + chosen.LevelName + "   ·   written to '" + know.Param + "'");
-                body.AppendLine("Dampers tagged: " + tagged + (stoppedByShift ? "   (stopped with Shift)" : "") + (skipped.Count > 0 ? "   skipped: " + skipped.Count : "") + (failed > 0 ? "   failed: " + failed : ""));
-                foreach (DuctSize z in sizes)
-                {
-                    List<Row> g = rows.Where(x => x.Size.Equals(z)).ToList();
-                    if (g.Count > 0) body.AppendLine("   " + z.Label + " : " + g.Count + "   (" + g[0].Tag + " ...)");
-                }
-                if (otherLevel > 0) body.AppendLine("On other levels (not touched): " + otherLevel);
-
-                TaskDialog td = new TaskDialog(Title);
-                td.MainInstruction = "Dampers numbered - keep the numbers?";
-                td.MainContent = body.ToString();
+                TaskDialog td = new TaskDialog(title);
+                td.MainInstruction = instruction;
+                td.MainContent = body;
                 td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Save", "Keep the numbers in the model");
                 td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Cancel", "Undo everything");
-                td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Show the table", "Family  |  Size  |  " + know.Param);
+                td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Show the table", "Family  |  Size  |  " + param);
                 // WriteReport returns an empty path on failure, and then this link is left out.
                 if (reportPath.Length > 0) td.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "Open the full report");
                 td.CommonButtons = TaskDialogCommonButtons.None;
@@ -274,7 +280,7 @@ namespace VelreRel
                 TaskDialogResult r = td.Show();
 
                 if (r == TaskDialogResult.CommandLink3)
-                { using (DamperReorderTableForm tab = new DamperReorderTableForm(rows, skipped, know, view)) { tab.ShowDialog(); } continue; }
+                { showTable(); continue; }
                 if (r == TaskDialogResult.CommandLink4)
                 { try { Process.Start("notepad.exe", "\"" + reportPath + "\""); } catch { } continue; }
                 return r == TaskDialogResult.CommandLink1;
@@ -283,17 +289,23 @@ namespace VelreRel
 
         // ---------------------------------------------------------------- helpers
 
-        private string WriteReport(string path = null)
+        private string WriteReport(string path = null) { return WriteReport(report, "DampersReorder", path); }
+
+        /// <summary>
+        /// Writes the report to path or, with none, to a new file in %AppData%\VelreRel\{name};
+        /// the path written, or "" on failure. The valve tagging shares it.
+        /// </summary>
+        internal static string WriteReport(List<string> report, string name, string path)
         {
             try
             {
                 if (string.IsNullOrEmpty(path))
                 {
-                    string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelreRel", "DampersReorder");
+                    string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelreRel", name);
                     Directory.CreateDirectory(dir);
                     // The file name is stamped to the second, so two runs in the same second write
                     // to the same file.
-                    path = Path.Combine(dir, "DampersReorder_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt");
+                    path = Path.Combine(dir, name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt");
                 }
                 // UTF-8 with a byte order mark, so Notepad shows the ·, → and ø characters
                 // correctly.

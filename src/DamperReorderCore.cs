@@ -99,9 +99,9 @@ namespace VelreRel
 
         /// <summary>
         /// Text that does not parse returns d. A parsed value is clamped, so "5" with a range of
-        /// 0..2 gives 2.
+        /// 0..2 gives 2. The valve tagging settings share it.
         /// </summary>
-        static int Int(string v, int d, int min, int max)
+        internal static int Int(string v, int d, int min, int max)
         {
             int x;
             if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out x)) return d;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -190,52 +188,21 @@ namespace VelreRel
         private bool AskSave(List<Row> rows, List<KeyValuePair<FamilyInstance, string>> skipped, ValveTagChoice chosen, ValveTagSettings know,
             int tagged, int otherLevel, View view, string reportPath)
         {
+            var body = new StringBuilder();
+            body.AppendLine("Level " + chosen.LevelName + "   ·   written to '" + know.Param + "'");
+            body.AppendLine("Valves tagged: " + tagged + (skipped.Count > 0 ? "   skipped: " + skipped.Count : ""));
+            foreach (int z in chosen.Sizes)
+            {
+                List<Row> g = rows.Where(x => x.Size == z).ToList();
+                if (g.Count > 0) body.AppendLine("   DN " + z + " : " + g.Count + "   (" + g[0].Tag + " ...)");
+            }
+            if (otherLevel > 0) body.AppendLine("On other levels (not touched): " + otherLevel);
             // The table and report choices return to this dialog; only "Save" keeps the numbers.
-            while (true)
-            {
-                var body = new StringBuilder();
-                body.AppendLine("Level " + chosen.LevelName + "   ·   written to '" + know.Param + "'");
-                body.AppendLine("Valves tagged: " + tagged + (skipped.Count > 0 ? "   skipped: " + skipped.Count : ""));
-                foreach (int z in chosen.Sizes)
-                {
-                    List<Row> g = rows.Where(x => x.Size == z).ToList();
-                    if (g.Count > 0) body.AppendLine("   DN " + z + " : " + g.Count + "   (" + g[0].Tag + " ...)");
-                }
-                if (otherLevel > 0) body.AppendLine("On other levels (not touched): " + otherLevel);
-
-                TaskDialog td = new TaskDialog(Title);
-                td.MainInstruction = "Valves numbered - keep the numbers?";
-                td.MainContent = body.ToString();
-                td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Save", "Keep the numbers in the model");
-                td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Cancel", "Undo everything");
-                td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Show the table", "Family  |  Size  |  " + know.Param);
-                if (reportPath.Length > 0) td.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "Open the full report");
-                td.CommonButtons = TaskDialogCommonButtons.None;
-                td.AllowCancellation = true;
-                TaskDialogResult r = td.Show();
-                if (r == TaskDialogResult.CommandLink3)
-                { using (var tab = new ValveTagTableForm(rows, skipped, know, view)) { tab.ShowDialog(); } continue; }
-                if (r == TaskDialogResult.CommandLink4)
-                { try { Process.Start("notepad.exe", "\"" + reportPath + "\""); } catch { } continue; }
-                return r == TaskDialogResult.CommandLink1;
-            }
+            return DamperReorderCommand.AskKeep(Title, "Valves numbered - keep the numbers?", body.ToString(), know.Param, reportPath,
+                () => { using (var tab = new ValveTagTableForm(rows, skipped, know, view)) { tab.ShowDialog(); } });
         }
 
-        private string WriteReport(string path = null)
-        {
-            try
-            {
-                if (string.IsNullOrEmpty(path))
-                {
-                    string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelreRel", "ValveTag");
-                    Directory.CreateDirectory(dir);
-                    path = Path.Combine(dir, "ValveTag_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt");
-                }
-                File.WriteAllText(path, string.Join(Environment.NewLine, report), new UTF8Encoding(true));
-                return path;
-            }
-            catch { return ""; }
-        }
+        private string WriteReport(string path = null) { return DamperReorderCommand.WriteReport(report, "ValveTag", path); }
 
         // ---------------------------------------------------------------- shared helpers
 

@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 
@@ -25,78 +23,51 @@ namespace VelreRel
         /// <summary>Sizes (DN mm) the user unticked; a size not listed shows up ticked.</summary>
         public List<int> OffSizes = new List<int>();
 
-        static string FilePath
-        {
-            get
-            {
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelreRel");
-                Directory.CreateDirectory(dir);
-                return Path.Combine(dir, "valvetag_settings.txt");
-            }
-        }
+        private const string FileName = "valvetag_settings.txt";
 
         /// <summary>
-        /// Text that does not parse returns d; a parsed value is clamped, because the form sets
-        /// its lists' SelectedIndex from these without a check.
+        /// A number that does not parse falls back; a parsed one is clamped by the dampers' Int,
+        /// because the form sets its lists' SelectedIndex from these without a check.
         /// </summary>
-        static int Int(string v, int d, int min, int max)
-        {
-            int x;
-            if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out x)) return d;
-            return Math.Max(min, Math.Min(max, x));
-        }
-
         public static ValveTagSettings Load()
         {
             var s = new ValveTagSettings();
-            try
+            foreach (var kv in SettingsFile.Read(FileName))
             {
-                if (!File.Exists(FilePath)) return s;
-                foreach (string line in File.ReadAllLines(FilePath))
+                string val = kv.Value;
+                switch (kv.Key)
                 {
-                    int eq = line.IndexOf('=');
-                    if (eq <= 0) continue;
-                    string key = line.Substring(0, eq).Trim();
-                    string val = line.Substring(eq + 1).Trim();
-                    switch (key)
-                    {
-                        case "scope": s.Scope = Int(val, s.Scope, 0, ValveTagCommand.Scopes.Length - 1); break;
-                        case "category": if (val.Length > 0) s.Category = val; break;
-                        case "families": s.Families = val.Split('|').Select(x => x.Trim()).Where(x => x.Length > 0).ToList(); break;
-                        case "sizefrom": s.SizeSource = Int(val, 0, 0, ValveTagCommand.SizeSources.Length - 1); break;
-                        case "sizeorder": s.SizeOrder = Int(val, 0, 0, ValveTagCommand.SizeOrders.Length - 1); break;
-                        case "order": s.Order = Int(val, 0, 0, ValveTagCommand.Orders.Length - 1); break;
-                        case "abb": s.Abb = val; break;
-                        case "param": if (val.Length > 0) s.Param = val; break;
-                        case "pattern": if (val.Length > 0) s.Pattern = val; break;
-                        case "offsizes":
-                            s.OffSizes = val.Split('|').Select(x => Int(x.Trim(), -1, -1, int.MaxValue)).Where(x => x > 0).ToList(); break;
-                    }
+                    case "scope": s.Scope = DamperReorderSettings.Int(val, s.Scope, 0, ValveTagCommand.Scopes.Length - 1); break;
+                    case "category": if (val.Length > 0) s.Category = val; break;
+                    case "families": s.Families = val.Split('|').Select(x => x.Trim()).Where(x => x.Length > 0).ToList(); break;
+                    case "sizefrom": s.SizeSource = DamperReorderSettings.Int(val, 0, 0, ValveTagCommand.SizeSources.Length - 1); break;
+                    case "sizeorder": s.SizeOrder = DamperReorderSettings.Int(val, 0, 0, ValveTagCommand.SizeOrders.Length - 1); break;
+                    case "order": s.Order = DamperReorderSettings.Int(val, 0, 0, ValveTagCommand.Orders.Length - 1); break;
+                    case "abb": s.Abb = val; break;
+                    case "param": if (val.Length > 0) s.Param = val; break;
+                    case "pattern": if (val.Length > 0) s.Pattern = val; break;
+                    case "offsizes":
+                        s.OffSizes = val.Split('|').Select(x => DamperReorderSettings.Int(x.Trim(), -1, -1, int.MaxValue)).Where(x => x > 0).ToList(); break;
                 }
             }
-            catch { }
             return s;
         }
 
         public void Save()
         {
-            try
+            SettingsFile.Write(FileName, () => new[]
             {
-                File.WriteAllLines(FilePath, new[]
-                {
-                    "scope=" + Scope.ToString(CultureInfo.InvariantCulture),
-                    "category=" + Category,
-                    "families=" + string.Join("|", Families),
-                    "sizefrom=" + SizeSource.ToString(CultureInfo.InvariantCulture),
-                    "sizeorder=" + SizeOrder.ToString(CultureInfo.InvariantCulture),
-                    "order=" + Order.ToString(CultureInfo.InvariantCulture),
-                    "abb=" + Abb,
-                    "param=" + Param,
-                    "pattern=" + Pattern,
-                    "offsizes=" + string.Join("|", OffSizes.Select(x => x.ToString(CultureInfo.InvariantCulture))),
-                });
-            }
-            catch { }
+                "scope=" + Scope.ToString(CultureInfo.InvariantCulture),
+                "category=" + Category,
+                "families=" + string.Join("|", Families),
+                "sizefrom=" + SizeSource.ToString(CultureInfo.InvariantCulture),
+                "sizeorder=" + SizeOrder.ToString(CultureInfo.InvariantCulture),
+                "order=" + Order.ToString(CultureInfo.InvariantCulture),
+                "abb=" + Abb,
+                "param=" + Param,
+                "pattern=" + Pattern,
+                "offsizes=" + string.Join("|", OffSizes.Select(x => x.ToString(CultureInfo.InvariantCulture))),
+            });
         }
     }
 
