@@ -51,8 +51,8 @@ namespace VelreRel.Tests
             File.WriteAllLines(Path.Combine(AppData, file), lines);
         }
 
-        /// <summary>When a window of type T opens, lets act change it, then presses its OK (accept) button.</summary>
-        internal static void OnForm<T>(Action<T> act = null) where T : WinForms.Form
+        /// <summary>When a window of type T opens, lets act change it, then presses its OK (accept) button, or its cancel button when ok is false.</summary>
+        internal static void OnForm<T>(Action<T> act = null, bool ok = true) where T : WinForms.Form
         {
             EventHandler h = null;
             h = (s, e) =>
@@ -61,9 +61,10 @@ namespace VelreRel.Tests
                 if (f == null) return;
                 WinForms.Application.Idle -= h;
                 act?.Invoke(f);
-                var ok = f.AcceptButton as WinForms.IButtonControl
+                if (!ok) { if (f.CancelButton != null) f.CancelButton.PerformClick(); else f.Close(); return; }
+                var accept = f.AcceptButton as WinForms.IButtonControl
                     ?? All(f).OfType<WinForms.Button>().FirstOrDefault(b => b.DialogResult == WinForms.DialogResult.OK);
-                if (ok != null) ok.PerformClick(); else f.DialogResult = WinForms.DialogResult.OK;
+                if (accept != null) accept.PerformClick(); else f.DialogResult = WinForms.DialogResult.OK;
             };
             WinForms.Application.Idle += h;
         }
