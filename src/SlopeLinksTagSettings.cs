@@ -25,14 +25,16 @@ namespace VelreRel
         public bool FixExisting = true;
         public bool Flip;
 
-        private static string FilePath
+        protected virtual string FileName { get { return "slopelinkstag_settings.txt"; } }
+
+        private string FilePath
         {
             get
             {
                 string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelreRel");
                 // This runs on every access; it does nothing if the folder already exists.
                 Directory.CreateDirectory(dir);
-                return Path.Combine(dir, "slopelinkstag_settings.txt");
+                return Path.Combine(dir, FileName);
             }
         }
 
@@ -52,11 +54,16 @@ namespace VelreRel
 
         public static SlopeLinksTagSettings Load()
         {
-            var o = new SlopeLinksTagSettings();
+            return Load(new SlopeLinksTagSettings());
+        }
+
+        /// <summary>Reads the file of o (SlopeTagSettings has its own) into o.</summary>
+        protected static T Load<T>(T o) where T : SlopeLinksTagSettings
+        {
             try
             {
-                if (!File.Exists(FilePath)) return o;
-                foreach (var raw in File.ReadAllLines(FilePath))
+                if (!File.Exists(o.FilePath)) return o;
+                foreach (var raw in File.ReadAllLines(o.FilePath))
                 {
                     int eq = raw.IndexOf('=');
                     // Skips lines with no '=' or with nothing before it. Only the first '='
@@ -69,7 +76,7 @@ namespace VelreRel
                         // An empty family keeps the default, while an empty set is kept as empty.
                         case "family": if (v.Length > 0) o.TagFamily = v; break;
                         case "set": o.Set = v; break;
-                        case "links": o.Links = Split(v); break;
+                        case "links": if (o.Links != null) o.Links = Split(v); break;
                         case "systems": o.Systems = Split(v).Select(x => x.ToUpperInvariant()).ToList(); break;
                         case "minslope": o.MinSlope = Num(v, o.MinSlope); break;
                         case "maxslope": o.MaxSlope = Num(v, o.MaxSlope); break;
@@ -96,7 +103,7 @@ namespace VelreRel
                 {
                     "family=" + TagFamily,
                     "set=" + Set,
-                    "links=" + string.Join("|", Links),
+                    Links == null ? null : "links=" + string.Join("|", Links),
                     "systems=" + string.Join("|", Systems),
                     "minslope=" + n(MinSlope),
                     "maxslope=" + n(MaxSlope),
@@ -104,7 +111,7 @@ namespace VelreRel
                     "clear=" + n(ClearMm),
                     "fix=" + (FixExisting ? "1" : "0"),
                     "flip=" + (Flip ? "1" : "0")
-                });
+                }.Where(x => x != null));
             }
             catch { }
         }

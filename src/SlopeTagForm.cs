@@ -45,24 +45,35 @@ namespace VelreRel
             Dictionary<string, int> sysCount,
             List<string> sets, Autodesk.Revit.DB.View view,
             bool activeOk, int picked)
+            : this(s, families, sysCount, sets, view, activeOk, picked, null) { }
+
+        /// <summary>
+        /// For SlopeLinksTagForm as well: rows, when given, adds that form's rows at the y it gets,
+        /// below the tag box, and returns the room they take.
+        /// </summary>
+        protected SlopeTagForm(SlopeLinksTagSettings s,
+            Dictionary<string, string> families,
+            Dictionary<string, int> sysCount,
+            List<string> sets, Autodesk.Revit.DB.View view,
+            bool activeOk, int picked, Func<SlopeTagForm, int, int> rows)
         {
             _typeText = families;
             _sets     = sets;
             _picked   = picked;
             _activeOk = activeOk;
 
-            Text            = "VelreRel - Pipe Slope Tag";
+            Text            = "VelreRel - " + Title;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition   = FormStartPosition.CenterScreen;
             MaximizeBox = MinimizeBox = false;
-            ClientSize  = new Size(600, 660);
+            ClientSize  = new Size(600, 660 + Taller);
             Font        = new Font("Segoe UI", 9f);
 
             // -- where ------------------------------------------------------
 
             var whereBox = Group("Where", 12, 72);
 
-            var whereLab = new Label { Text = "Tag the pipes of" };
+            var whereLab = new Label { Text = WhereText };
             whereLab.SetBounds(12, 28, 170, 20); whereBox.Controls.Add(whereLab);
 
             _where = new ComboBox();
@@ -126,12 +137,13 @@ namespace VelreRel
 
             // -- systems ----------------------------------------------------
 
+            int up = rows == null ? 0 : rows(this, 228);
             var sysBox = Group(picked > 0
                 ? "Drainage systems (found on the selected pipes)"
-                : "Drainage systems (found on the pipes of the model)", 228, 180);
+                : "Drainage systems (found on " + AllPipes + ")", 228 + up, 180 - Shorter);
 
             _sys = new CheckedListBox();
-            _sys.SetBounds(12, 24, 540, 146);
+            _sys.SetBounds(12, 24, 540, 146 - Shorter);
             _sys.CheckOnClick  = true;
             _sys.IntegralHeight = false;
             _sys.MultiColumn    = true;
@@ -158,7 +170,7 @@ namespace VelreRel
 
             // -- the rules --------------------------------------------------
 
-            var rulesBox = Group("Rules", 418, 152);
+            var rulesBox = Group("Rules", 418 + up - Shorter, 152);
 
             // The arguments are label, y, x, control, saved value, minimum, maximum, decimals and
             // step. Saved values outside these limits are pulled inside.
@@ -182,28 +194,44 @@ namespace VelreRel
             // -- buttons ----------------------------------------------------
 
             var ok = new Button { Text = "TAG", DialogResult = DialogResult.OK };
-            ok.SetBounds(372, 606, 105, 32);
+            ok.SetBounds(372, 606 + Taller, 105, 32);
             // Collect runs on the click, before the OK DialogResult closes the form. After Cancel,
             // Result stays null.
             ok.Click += delegate { Collect(); };
             Controls.Add(ok);
 
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-            cancel.SetBounds(487, 606, 105, 32);
+            cancel.SetBounds(487, 606 + Taller, 105, 32);
             Controls.Add(cancel);
 
             var hint = new Label { ForeColor = Color.Gray,
-                Text = "Every pipe gets its tag. The tags are placed first, then you choose Save or Cancel." };
-            hint.SetBounds(18, 580, 560, 20); Controls.Add(hint);
+                Text = Hint };
+            hint.SetBounds(18, 580 + Taller, 560, 20); Controls.Add(hint);
 
             AcceptButton = ok;
             CancelButton = cancel;
 
             ObnevanTheme.Apply(this,
-                "Pipe Slope Tag",
-                view.Name + "   ·   " + (picked > 0 ? picked + " selected pipe(s)" : "nothing selected")
+                Title,
+                view.Name + "   ·   " + Scope
                           + "   ·   " + sets.Count + " publish set(s)");
         }
+
+        #endregion
+
+        #region What SlopeLinksTagForm changes
+
+        protected virtual string Title { get { return "Pipe Slope Tag"; } }
+        protected virtual string WhereText { get { return "Tag the pipes of"; } }
+        // The note under Where for a taggable active view, and the middle of the subtitle.
+        protected virtual string ActiveNote { get { return _picked > 0 ? "Only the " + _picked + " selected pipe(s)." : "Every pipe of the open view."; } }
+        protected virtual string Scope { get { return _picked > 0 ? _picked + " selected pipe(s)" : "nothing selected"; } }
+        // Where the systems were found when no pipe is picked.
+        protected virtual string AllPipes { get { return "the pipes of the model"; } }
+        protected virtual string Hint { get { return "Every pipe gets its tag. The tags are placed first, then you choose Save or Cancel."; } }
+        // The systems list is this much shorter and the dialog this much taller.
+        protected virtual int Shorter { get { return 0; } }
+        protected virtual int Taller { get { return 0; } }
 
         #endregion
 
@@ -214,7 +242,7 @@ namespace VelreRel
             // Index 0 is the active view. An index below 0 gets the same text.
             if (_where.SelectedIndex <= 0)
                 _whereNote.Text = !_activeOk ? "Open a plan or section view, or pick a publish set."
-                    : (_picked > 0 ? "Only the " + _picked + " selected pipe(s)." : "Every pipe of the open view.");
+                    : ActiveNote;
             else
                 _whereNote.Text = "Every plan / section view of the set - the views on its sheets and the views in it.";
         }
@@ -227,7 +255,7 @@ namespace VelreRel
             _types.Text = f != null && _typeText.TryGetValue(f, out t) ? "Types: " + t : "";
         }
 
-        private GroupBox Group(string text, int y, int h)
+        protected GroupBox Group(string text, int y, int h)
         {
             var g = new GroupBox { Text = text };
             g.SetBounds(18, y, 566, h);
@@ -248,9 +276,15 @@ namespace VelreRel
             parent.Controls.Add(n);
         }
 
-        private void Collect()
+        protected virtual void Collect()
         {
-            Result = new SlopeTagSettings {
+            Result = Choices<SlopeTagSettings>();
+        }
+
+        /// <summary>The choices both dialogs share, as new settings of type T.</summary>
+        protected T Choices<T>() where T : SlopeLinksTagSettings, new()
+        {
+            return new T {
                 TagFamily   = _fam.SelectedItem as string ?? "",
                 Set         = _where.SelectedIndex > 0 ? _sets[_where.SelectedIndex - 1] : "",
                 Systems     = _sys.CheckedIndices.Cast<int>().Select(i => _sysNames[i].ToUpperInvariant()).ToList(),
