@@ -68,7 +68,7 @@ namespace VelreRel
                 _links.Items.Add(kv.Key + "   (" + kv.Value + " pipes)", ticked.Count == 0 || ticked.Contains(kv.Key));
             }
             linkBox.Controls.Add(_links);
-            return 118;
+            return 118;     // the box and the gap below it
         }
 
         #endregion
