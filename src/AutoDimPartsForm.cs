@@ -47,13 +47,23 @@ namespace VelreRel
             Autodesk.Revit.DB.View view,
             bool viewOk,
             int selected)
+            : this(s, sets, dimTypes, riserCount, view, viewOk, selected, true) { }
+
+        /// <summary>
+        /// parts false builds the AUTO DIM dialog (AutoDimForm): its own words, no shortest-piece
+        /// row, and everything below that row dy (32) higher.
+        /// </summary>
+        protected AutoDimPartsForm(AutoDimPartsSettings s, List<string> sets, List<string> dimTypes,
+            Dictionary<string, int> riserCount, Autodesk.Revit.DB.View view, bool viewOk, int selected, bool parts)
         {
-            Text = "VelreRel - AUTO DIM PARTS";
+            string cmd = parts ? "AUTO DIM PARTS" : "AUTO DIM";
+            int dy = parts ? 0 : 32;
+            Text = "VelreRel - " + cmd;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             MinimizeBox = false;
             MaximizeBox = false;
-            ClientSize = new Size(600, 590);
+            ClientSize = new Size(600, 590 - dy);
             Font = new Font("Segoe UI", 9F);
 
             // WHERE
@@ -62,10 +72,10 @@ namespace VelreRel
             {
                 Text = selected > 0
                     ? "The " + selected + " selected pipe(s), in the active view"
-                    : "Active view (part plan)",
+                    : parts ? "Active view (part plan)" : "Active view (plan, callout or section)",
                 Bounds = new Rectangle(12, 24, 540, 24),
             };
-            _set = new RadioButton { Text = "Every plan of the sheet set", Bounds = new Rectangle(12, 54, 230, 24) };
+            _set = new RadioButton { Text = parts ? "Every plan of the sheet set" : "Every plan and section of the sheet set", Bounds = new Rectangle(12, 54, 230, 24) };
             where.Controls.Add(_active);
             where.Controls.Add(_set);
             _sets = new ComboBox
@@ -144,48 +154,49 @@ namespace VelreRel
 
             // RULES
             GroupBox rules = Group(
-                "Rules  (face: structural column, else structural wall, else wall - no grids)",
-                310, 192);
+                parts ? "Rules  (face: structural column, else structural wall, else wall - no grids)" : "Rules  (faces: walls and columns, structural first)",
+                310, 192 - dy);
             // Arguments after the value are min, max, decimal places and step.
-            Pair(rules, "Pipes side by side closer than this = one bundle (mm)", 26, 12,
+            Pair(rules, parts ? "Pipes side by side closer than this = one bundle (mm)" : "Pipes closer than this = one group (mm)", 26, 12,
                 _gap = new NumericUpDown(), s.GapMm, 50, 5000, 0, 50);
-            Pair(rules, "Look for a column / wall up to (mm)", 58, 12,
+            Pair(rules, parts ? "Look for a column / wall up to (mm)" : "Look for a wall / column face up to (mm)", 58, 12,
                 _dist = new NumericUpDown(), s.MaxDistMm, 100, 10000, 0, 100);
-            Pair(rules, "Column may sit beside the chain up to (mm)", 90, 12,
+            Pair(rules, parts ? "Column may sit beside the chain up to (mm)" : "Structural face may sit beside the pipes up to (mm)", 90, 12,
                 _margin = new NumericUpDown(), s.StrMarginMm, 0, 5000, 0, 100);
-            Pair(rules, "Skip pipe pieces shorter than (mm)", 122, 12,
+            if (parts) Pair(rules, "Skip pipe pieces shorter than (mm)", 122, 12,
                 _minlen = new NumericUpDown(), s.MinLenMm, 0, 5000, 0, 50);
-            Pair(rules, "Parallel within (deg)", 154, 12,
+            Pair(rules, "Parallel within (deg)", 154 - dy, 12,
                 _ang = new NumericUpDown(), s.AngTol, 0.05, 5, 2, 0.05M);
             // This field shares row 154 with the angle field, so its label is narrowed to 150 to
             // fit the right half.
-            Pair(rules, "Slanted pipes up to (deg)", 154, 290,
+            Pair(rules, "Slanted pipes up to (deg)", 154 - dy, 290,
                 _skew = new NumericUpDown(), s.SkewTol, 0, 30, 1, 1, 150);
 
             // BUTTONS
             Button ok = new Button { Text = "DIM", DialogResult = DialogResult.OK };
-            ok.SetBounds(372, 548, 105, 32);
+            ok.SetBounds(372, 548 - dy, 105, 32);
             // Runs on the click, before the dialog closes with DialogResult.OK.
             ok.Click += delegate { Collect(); };
             Controls.Add(ok);
             Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-            cancel.SetBounds(487, 548, 105, 32);
+            cancel.SetBounds(487, 548 - dy, 105, 32);
             Controls.Add(cancel);
 
             Label note = new Label
             {
                 ForeColor = Color.Gray,
-                Text = "One chain across every bundle of pipes, at the clearest place. The dimensions are "
+                Text = (parts ? "One chain across every bundle of pipes, at the clearest place. The dimensions are "
+                        : "One chain per group of pipes and direction, wall to wall. The dimensions are ")
                      + "made first, then you choose Save or Cancel. Old AUTO DIM ones are replaced. "
                      + "SHIFT stops after a view.",
-                Bounds = new Rectangle(18, 508, 570, 36),
+                Bounds = new Rectangle(18, 508 - dy, 570, 36),
             };
             Controls.Add(note);
 
             AcceptButton = ok;
             CancelButton = cancel;
 
-            ObnevanTheme.Apply(this, "AUTO DIM PARTS", view.Name + "   ·   1:" + view.Scale + "   ·   "
+            ObnevanTheme.Apply(this, cmd, view.Name + "   ·   1:" + view.Scale + "   ·   "
                 + (selected > 0 ? selected + " selected pipe(s)" : "nothing selected"));
         }
 
@@ -231,7 +242,7 @@ namespace VelreRel
                 StrMarginMm = (double)_margin.Value,
                 AngTol = (double)_ang.Value,
                 SkewTol = (double)_skew.Value,
-                MinLenMm = (double)_minlen.Value,
+                MinLenMm = _minlen == null ? 0 : (double)_minlen.Value,
                 Risers = _risers.CheckedIndices.Cast<int>().Select(i => _riserKeys[i]).ToList(),
             };
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 
 namespace VelreRel
@@ -96,6 +97,13 @@ namespace VelreRel
             t.AppendLine("angtol=" + N(AngTol));
             t.AppendLine("skewtol=" + N(SkewTol));
             t.AppendLine("risers=" + string.Join("|", Risers));
+        }
+
+        /// <summary>Copies the AUTO DIM fields into t; both dialogs are built by AutoDimPartsForm.</summary>
+        internal T CopyTo<T>(T t) where T : AutoDimSettings
+        {
+            foreach (FieldInfo f in typeof(AutoDimSettings).GetFields()) f.SetValue(t, f.GetValue(this));
+            return t;
         }
 
         /// <summary>Write errors are swallowed: the settings are then simply not kept.</summary>
