@@ -141,7 +141,7 @@ namespace Autodesk.Revit.DB
         internal void RaiseChanged(Snapshot s)
         {
             var added = s.Added.Where(id => Get(id) != null).Select(id => new ElementId(id)).ToList();
-            var deleted = s.Elements.Keys.Where(id => Get(id) == null).Concat(s.Added.Where(id => Get(id) == null && false)).Select(id => new ElementId(id)).ToList();
+            var deleted = s.Elements.Keys.Where(id => Get(id) == null).Select(id => new ElementId(id)).ToList();
             var modified = s.Modified.Where(id => Get(id) != null && !s.Added.Contains(id)).Select(id => new ElementId(id)).ToList();
             App.RaiseDocumentChanged(new DocumentChangedEventArgs(this, added, modified, deleted));
         }

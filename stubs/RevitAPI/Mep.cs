@@ -239,7 +239,6 @@ namespace Autodesk.Revit.DB
             var lc = (LocationCurve)Loc;
             lc.C = i == 0 ? Line.CreateBound(p, lc.C.GetEndPoint(1)) : Line.CreateBound(lc.C.GetEndPoint(0), p);
         }
-        internal void EndsMoved() { }
 
         internal static long SystemTypeOf(Element e)
         {
@@ -252,7 +251,7 @@ namespace Autodesk.Revit.DB
         internal override Solid Body()
         {
             var a = End(0); var b = End(1);
-            if (Round) return Solid.Prism(a, b, D / 2 + InsulationThickness() * 0, 8, this);
+            if (Round) return Solid.Prism(a, b, D / 2, 8, this);
             XYZ d = (b - a).Normalize();
             XYZ x = Math.Abs(d.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(d).Normalize() : XYZ.BasisX;
             XYZ y = d.CrossProduct(x);

@@ -85,7 +85,7 @@ namespace Autodesk.Revit.DB
                 if (r == FailureProcessingResult.ProceedWithRollBack || errorLeft) { End(false); return TransactionStatus.RolledBack; }
             }
             var st = End(true);
-            if (Doc.Open.Count == 0 || Doc.Open.All(s => true)) Doc.RaiseChanged(Snap);
+            Doc.RaiseChanged(Snap);
             return st;
         }
         public TransactionStatus RollBack() { Failures.Take(Doc); return End(false); }

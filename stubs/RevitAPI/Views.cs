@@ -146,7 +146,7 @@ namespace Autodesk.Revit.DB
         {
             if (Hidden.Contains(e.IdValue) || e is ElementType || e is View || !e.Alive) return false;
             if (e.OwnerViewIdValue > 0) return e.OwnerViewIdValue == IdValue;
-            if (e.CatId == 0 || e is Level || e is RevitLinkInstance && false) return false;
+            if (e.CatId == 0 || e is Level) return false;
             var pts = e.BoxPoints();
             if (pts == null || pts.Count == 0) return e is RevitLinkInstance;
             var inv = Frame().Inverse;
