@@ -75,7 +75,7 @@ namespace VelreRel
                     : parts ? "Active view (part plan)" : "Active view (plan, callout or section)",
                 Bounds = new Rectangle(12, 24, 540, 24),
             };
-            _set = new RadioButton { Text = parts ? "Every plan of the sheet set" : "Every plan and section of the sheet set", Bounds = new Rectangle(12, 54, 230, 24) };
+            _set = new RadioButton { Text = parts ? "Every plan of the sheet set" : "Every plan and section of the set", Bounds = new Rectangle(12, 54, 230, 24) };
             where.Controls.Add(_active);
             where.Controls.Add(_set);
             _sets = new ComboBox

@@ -324,7 +324,7 @@ namespace VelreRel
         internal class Row { public FamilyInstance El; public DuctSize Size; public string Tag; public string Old; public string How; }
         private static readonly Dictionary<long, KeyValuePair<DuctSize, int>> Cache = new Dictionary<long, KeyValuePair<DuctSize, int>>();
 
-        private static bool Shift()
+        internal static bool Shift()
         {
             try { return System.Windows.Forms.Control.ModifierKeys == System.Windows.Forms.Keys.Shift; }
             catch { return false; }

@@ -32,10 +32,10 @@ namespace VelreRel
                 if (c.Dock == DockStyle.None) c.Top += BandHeight;
 
             var band = new Panel { Dock = DockStyle.Top, Height = BandHeight, BackColor = Navy };
-            var t = new Label { Text = title, AutoSize = true, ForeColor = Color.White, BackColor = Navy,
+            var t = new Label { Text = title, UseMnemonic = false, AutoSize = true, ForeColor = Color.White, BackColor = Navy,
                 Font = new Font("Segoe UI", 12f, FontStyle.Bold), Location = new Point(14, 8) };
             // A long subtitle ends in "..." instead of running past the edge.
-            var s = new Label { Text = subtitle, AutoSize = false, AutoEllipsis = true, ForeColor = Pale, BackColor = Navy,
+            var s = new Label { Text = subtitle, UseMnemonic = false, AutoSize = false, AutoEllipsis = true, ForeColor = Pale, BackColor = Navy,
                 Font = new Font("Segoe UI", 9f) };
             s.SetBounds(16, 36, f.ClientSize.Width - 32, 20);
             band.Controls.Add(t); band.Controls.Add(s);

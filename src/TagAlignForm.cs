@@ -51,7 +51,7 @@ namespace VelreRel
             Check(g2, _constLanding, "Same landing for all (mm)", 56, 12, s.ConstLanding);
             _landing.SetBounds(202, 56, 60, 24); Num(_landing, s.LandingMm, 0, 100, 1); g2.Controls.Add(_landing);
             Check(g2, _switch, "Line the texts up on the dot's side", 86, 12, s.Switch, 260);
-            Check(g2, _attached, "Attach the leader ends afterwards", 26, 280, s.Attached, 210);
+            Check(g2, _attached, "Attach leader ends afterwards", 26, 280, s.Attached, 210);
             var jl = new Label { Text = "Notes justified" }; jl.SetBounds(280, 59, 110, 20); g2.Controls.Add(jl);
             _just.SetBounds(392, 56, 90, 24); _just.DropDownStyle = ComboBoxStyle.DropDownList;
             _just.Items.AddRange(Justs); _just.SelectedIndex = Math.Max(0, Array.IndexOf(Justs, s.Just));

@@ -142,6 +142,7 @@ namespace VelreRel
             {
                 group.Start();
                 int tagged = 0, failed = 0;
+                bool stoppedByShift = false;
                 using (Transaction tx = new Transaction(doc, "OBNEVAN - Valve Tagging"))
                 {
                     try
@@ -149,6 +150,7 @@ namespace VelreRel
                         tx.Start();
                         foreach (Row r in rows)
                         {
+                            if (DamperReorderCommand.Shift()) { stoppedByShift = true; break; }
                             try
                             {
                                 r.El.LookupParameter(know.Param).Set(r.Tag);
@@ -172,11 +174,11 @@ namespace VelreRel
                 foreach (var s in skipped)
                     Say(HidePipesCommand.Id(s.Key.Id) + "   SKIPPED   " + FamName(s.Key) + " : " + TypeName(s.Key) + "   " + s.Value);
                 Say("");
-                Say("Tagged " + tagged + " of " + rows.Count + "   skipped " + skipped.Count + "   failed " + failed + "   on other levels " + otherLevel + "   unticked sizes " + sizeOther);
+                Say("Tagged " + tagged + " of " + rows.Count + (stoppedByShift ? "   (STOPPED with Shift)" : "") + "   skipped " + skipped.Count + "   failed " + failed + "   on other levels " + otherLevel + "   unticked sizes " + sizeOther);
                 try { uidoc.RefreshActiveView(); } catch { }
 
                 string reportPath = WriteReport();
-                bool keep = AskSave(rows, skipped, chosen, know, tagged, otherLevel, view, reportPath);
+                bool keep = AskSave(rows, skipped, chosen, know, tagged, stoppedByShift, otherLevel, view, reportPath);
                 if (keep) group.Assimilate(); else group.RollBack();
                 Say("");
                 Say(keep ? "RESULT: SAVED - " + tagged + " valve(s) tagged" : "RESULT: CANCELLED - nothing was changed");
@@ -186,11 +188,11 @@ namespace VelreRel
         }
 
         private bool AskSave(List<Row> rows, List<KeyValuePair<FamilyInstance, string>> skipped, ValveTagChoice chosen, ValveTagSettings know,
-            int tagged, int otherLevel, View view, string reportPath)
+            int tagged, bool stoppedByShift, int otherLevel, View view, string reportPath)
         {
             var body = new StringBuilder();
             body.AppendLine("Level " + chosen.LevelName + "   ·   written to '" + know.Param + "'");
-            body.AppendLine("Valves tagged: " + tagged + (skipped.Count > 0 ? "   skipped: " + skipped.Count : ""));
+            body.AppendLine("Valves tagged: " + tagged + (stoppedByShift ? "   (stopped with Shift)" : "") + (skipped.Count > 0 ? "   skipped: " + skipped.Count : ""));
             foreach (int z in chosen.Sizes)
             {
                 List<Row> g = rows.Where(x => x.Size == z).ToList();
