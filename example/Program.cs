@@ -59,6 +59,15 @@ namespace VelreRel.Example
             var uiapp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
             var doc = uiapp.OpenAndActivateDocument(args[2]).Document;
 
+            // Names each window of the add-in as it opens: a modal one holds Execute until it is
+            // closed, which under xvfb-run nobody can do.
+            var shown = new System.Collections.Generic.HashSet<Form>();
+            Application.Idle += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms)
+                    if (f.Visible && shown.Add(f)) Console.WriteLine("Window open: " + f.GetType().FullName + " \"" + f.Text + "\"");
+            };
+
             string message = "";
             Result r;
             try { r = cmd.Execute(StandIn.CommandData(uiapp), ref message, new ElementSet()); }
