@@ -70,14 +70,12 @@ namespace Autodesk.Revit.DB
             get
             {
                 if (OwnerElement is MEPCurve c) return c.End(Index);
-                if (OwnerElement is FlexCurveBase f) return Index == 0 ? f.Pts[0] : f.Pts[f.Pts.Count - 1];
                 return (OwnerElement as Instance)?.GetTransform().OfPoint(LocalOrigin) ?? LocalOrigin;
             }
             set
             {
                 OwnerElement?.Doc?.CheckModifiable();
                 if (OwnerElement is MEPCurve c) c.SetEnd(Index, value);
-                else if (OwnerElement is FlexCurveBase f) { if (Index == 0) f.Pts[0] = value; else f.Pts[f.Pts.Count - 1] = value; }
                 else if (OwnerElement is Instance i) LocalOrigin = i.GetTransform().Inverse.OfPoint(value);
                 OwnerElement?.Doc?.Touch(OwnerElement);
             }
@@ -89,8 +87,8 @@ namespace Autodesk.Revit.DB
             get
             {
                 XYZ z;
-                if (OwnerElement is MEPCurve c) { var d = (c.End(1) - c.End(0)).Normalize(); z = Index == 0 ? d.Negate() : d; }
-                else if (OwnerElement is FlexCurveBase f) { var p = f.Pts; z = (Index == 0 ? p[0] - p[1] : p[p.Count - 1] - p[p.Count - 2]).Normalize(); }
+                if (OwnerElement is FlexCurveBase f) { var p = f.Pts; z = (Index == 0 ? p[0] - p[1] : p[p.Count - 1] - p[p.Count - 2]).Normalize(); }
+                else if (OwnerElement is MEPCurve c) { var d = (c.End(1) - c.End(0)).Normalize(); z = Index == 0 ? d.Negate() : d; }
                 else z = (OwnerElement as Instance)?.GetTransform().OfVector(LocalDir) ?? LocalDir;
                 XYZ x = Math.Abs(z.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(z).Normalize() : XYZ.BasisX;
                 return new Transform { Origin = Origin, BasisZ = z, BasisX = x, BasisY = z.CrossProduct(x) };
@@ -225,7 +223,7 @@ namespace Autodesk.Revit.DB
         internal string SystemName() { return SystemNameValue ?? (Doc.Get(SystemTypeIdValue)?.Name is string n ? n + " 1" : ""); }
         internal double Radius() { return Round ? D / 2 : 0; }
         internal void SetRadius(double r) { D = r * 2; }
-        internal XYZ End(int i) { return ((LocationCurve)Loc).C.GetEndPoint(i); }
+        internal virtual XYZ End(int i) { return ((LocationCurve)Loc).C.GetEndPoint(i); }
         /// <summary>The centre line, in the geometry with a reference a dimension can measure from.</summary>
         internal Line CentreLine()
         {
@@ -234,7 +232,7 @@ namespace Autodesk.Revit.DB
             l.Reference = new Reference(this) { Geo = l };
             return l;
         }
-        internal void SetEnd(int i, XYZ p)
+        internal virtual void SetEnd(int i, XYZ p)
         {
             var lc = (LocationCurve)Loc;
             lc.C = i == 0 ? Line.CreateBound(p, lc.C.GetEndPoint(1)) : Line.CreateBound(lc.C.GetEndPoint(0), p);
@@ -244,7 +242,6 @@ namespace Autodesk.Revit.DB
         {
             if (e is MEPCurve c) return c.SystemTypeIdValue;
             if (e is FamilyInstance f) return f.SystemTypeIdValue >= 0 ? f.SystemTypeIdValue : f.Conns.SelectMany(x => x.Refs).Select(r => r.OwnerElement).OfType<MEPCurve>().Select(m => m.SystemTypeIdValue).FirstOrDefault(x => x >= 0);
-            if (e is FlexCurveBase x2) return x2.SystemTypeIdValue;
             return -1;
         }
 
@@ -602,19 +599,12 @@ namespace Autodesk.Revit.DB.Mechanical
 namespace Autodesk.Revit.DB
 {
     /// <summary>What FlexPipe and FlexDuct share: points, a size, a system and two end connectors.</summary>
-    public abstract class FlexCurveBase : Element, IAfterLoad
+    public abstract class FlexCurveBase : MEPCurve
     {
         internal List<XYZ> Pts = new List<XYZ>();
-        internal double D;
-        internal long SystemTypeIdValue = -1;
-        internal readonly List<Connector> Conns = new List<Connector>();
-        internal FlexCurveBase()
-        {
-            Conns.Add(new Connector { OwnerElement = this, Index = 0 });
-            Conns.Add(new Connector { OwnerElement = this, Index = 1 });
-        }
-        public ConnectorManager ConnectorManager { get { return new ConnectorManager(Conns); } }
-        public MEPSystem MEPSystem { get { return SystemTypeIdValue < 0 ? null : new MEPSystem { Doc = Doc, IdValue = -SystemTypeIdValue - 10, TypeIdValue = SystemTypeIdValue, NameValue = (Doc.Get(SystemTypeIdValue)?.Name ?? "") + " 1" }; } }
+        internal override XYZ End(int i) { return i == 0 ? Pts[0] : Pts[Pts.Count - 1]; }
+        internal override void SetEnd(int i, XYZ p) { Pts[i == 0 ? 0 : Pts.Count - 1] = p; }
+        internal override Solid Body() { return null; }
         internal override List<XYZ> BoxPoints() { return Pts.ToList(); }
         internal override void Init()
         {
@@ -623,19 +613,14 @@ namespace Autodesk.Revit.DB
         }
         internal override void Read(JObject o)
         {
+            base.Read(o);
             Pts = ((JArray)o["points"] ?? new JArray()).Select(Model.Pt).ToList();
             if (Loc == null && Pts.Count >= 2) Loc = new LocationCurve { Owner = this, C = Line.CreateBound(Pts[0], Pts[Pts.Count - 1]) };
-            D = Model.Len(o["diameter"]);
-            SystemTypeIdValue = Model.Id(o["system"]);
-            foreach (var c in Conns) c.RadiusValue = D / 2;
         }
         internal override void Write(JObject o)
         {
             o["points"] = new JArray(Pts.Select(Model.Arr));
-            o["diameter"] = Model.ToMm(D);
-            if (SystemTypeIdValue >= 0) o["system"] = SystemTypeIdValue;
-            o["joins"] = new JArray(Conns.SelectMany(c => c.Refs.Select(r => new JArray(c.Index, r.OwnerElement.IdValue, r.Index))));
+            base.Write(o);
         }
-        public void AfterLoad(JObject o) { Joins.Read(this, o); }
     }
 }
