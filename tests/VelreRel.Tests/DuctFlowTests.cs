@@ -16,6 +16,11 @@ namespace VelreRel.Tests
             return "{ 'id': " + id + ", 'class': 'Duct', 'type': 31, 'system': " + sys + ", 'line': [[" + a + "],[" + b + "]], 'diameter': 200, 'params': { " + Targets + " } },";
         }
 
+        static string Flex(int id, int sys, string a, string m, string b)
+        {
+            return "{ 'id': " + id + ", 'class': 'FlexDuct', 'system': " + sys + ", 'points': [[" + a + "],[" + m + "],[" + b + "]], 'diameter': 200, 'params': { " + Targets + " } },";
+        }
+
         static string Part(int id, string cat, string at, string pars, params string[] conns)
         {
             return "{ 'id': " + id + ", 'class': 'FamilyInstance', 'cat': '" + cat + "', 'type': 60, 'point': [" + at + "], 'params': { " + pars + " }, 'connectors': ["
@@ -27,7 +32,7 @@ namespace VelreRel.Tests
             return Part(id, "OST_DuctTerminal", at, "'FLOW DU': { 'v': " + flow + ", 'unit': 'airL/s' }, 'Flow MP': { 'v': 0, 'unit': 'airL/s' }" + flat, at);
         }
 
-        // FCU at the origin: supply to +x (tee, two grilles), return to -x (one grille), fresh to +y up a riser;
+        // FCU at the origin: supply to +x (tee, two grilles, one on a flex duct), return to -x (one grille), fresh to +y up a riser;
         // a toilet exhaust riser elsewhere with one grille of flat 1A.
         static readonly string Model = @"{ 'activeView': 10, 'elements': [
   { 'id': 1, 'class': 'Level', 'name': 'L1', 'elevation': 0 },
@@ -42,7 +47,7 @@ namespace VelreRel.Tests
 " + Duct(101, 40, "500,0,3000", "2000,0,3000")
   + Part(102, "OST_DuctFitting", "2100,0,3000", "", "2000,0,3000", "2200,0,3000", "2100,-100,3000")
   + Duct(103, 40, "2200,0,3000", "4000,0,3000") + Grille(104, "4000,0,3000", 50)
-  + Duct(105, 40, "2100,-100,3000", "2100,-2000,3000") + Grille(106, "2100,-2000,3000", 70)
+  + Flex(105, 40, "2100,-100,3000", "2300,-1000,3000", "2100,-2000,3000") + Grille(106, "2100,-2000,3000", 70)
   + Duct(111, 41, "-500,0,3000", "-2000,0,3000") + Part(112, "OST_DuctTerminal", "-2000,0,3000", Targets, "-2000,0,3000")
   + Duct(121, 42, "0,500,3000", "0,2000,3000") + Part(122, "OST_DuctFitting", "0,2100,3000", "", "0,2000,3000", "0,2100,3100")
   + Duct(123, 42, "0,2100,3100", "0,2100,6100")
@@ -69,7 +74,7 @@ namespace VelreRel.Tests
             {
                 Assert.Equal(120, Ls(doc, 101, p), 6);
                 Assert.Equal(50, Ls(doc, 103, p), 6);
-                Assert.Equal(70, Ls(doc, 105, p), 6);
+                Assert.Equal(70, Ls(doc, 105, p), 6);   // the flex duct
                 Assert.Equal(20, Ls(doc, 133, p), 6);
                 // Flat 1A: toilet 20 + 60 = fresh 80 on the FCU; its return is 120 - 80.
                 Assert.Equal(80, Ls(doc, 121, p), 6);
@@ -81,7 +86,7 @@ namespace VelreRel.Tests
             Assert.Equal(50, Ls(doc, 104, "Flow MP"), 6);   // grille flow copied
             Assert.Equal(20, Ls(doc, 134, "Flow MP"), 6);
             string dlg = StandIn.Dialogs.Last();
-            Assert.Contains("Written: 6 ducts + 0 flex + 1 return grilles", dlg);
+            Assert.Contains("Written: 5 ducts + 1 flex + 1 return grilles", dlg);
             Assert.Contains("other flow parameter(s) on 3", dlg);
             Assert.Contains("Supply to FCUs: 120.0 L/s     Fresh: 80.0 L/s in 1 flat(s)", dlg);
             Assert.DoesNotContain("! ", dlg);

@@ -15,13 +15,18 @@ namespace VelreRel.Tests
             return "{ 'id': " + id + ", 'class': 'Pipe', 'type': 30, 'system': " + sys + ", 'line': [[" + a + "],[" + b + "]], 'diameter': " + d + ", " + Flow + " },";
         }
 
+        static string Flex(int id, int sys, string a, string m, string b, int d)
+        {
+            return "{ 'id': " + id + ", 'class': 'FlexPipe', 'system': " + sys + ", 'points': [[" + a + "],[" + m + "],[" + b + "]], 'diameter': " + d + ", " + Flow + " },";
+        }
+
         static string Fitting(int id, string at, params string[] conns)
         {
             return "{ 'id': " + id + ", 'class': 'FamilyInstance', 'cat': 'OST_PipeFitting', 'point': [" + at + "], 'connectors': ["
                 + string.Join(",", conns.Select(c => "{ 'at': [" + c + "], 'd': 50 }")) + "] },";
         }
 
-        // One network: riser, elbow, main, tee, a branch to each FCU; the return one is the same 300 mm further in y.
+        // One network: riser, elbow, main, tee, a branch to each FCU (a flex pipe to FCU-C); the return one is the same 300 mm further in y.
         static string Net(int b, int sys, int y)
         {
             string Y(int dy) { return (y + dy).ToString(); }
@@ -30,7 +35,7 @@ namespace VelreRel.Tests
                 + Pipe(b + 2, sys, "100," + Y(0) + ",3000", "3000," + Y(0) + ",3000", 50)
                 + Fitting(b + 3, "3100," + Y(0) + ",3000", "3000," + Y(0) + ",3000", "3200," + Y(0) + ",3000", "3100," + Y(-100) + ",3000")
                 + Pipe(b + 4, sys, "3200," + Y(0) + ",3000", "5000," + Y(0) + ",3000", 25)
-                + Pipe(b + 5, sys, "3100," + Y(-100) + ",3000", "3100," + Y(-2000) + ",3000", 25);
+                + Flex(b + 5, sys, "3100," + Y(-100) + ",3000", "3300," + Y(-1000) + ",3000", "3100," + Y(-2000) + ",3000", 25);
         }
 
         static readonly string Model = @"{ 'activeView': 10, 'elements': [
@@ -66,7 +71,7 @@ namespace VelreRel.Tests
                 foreach (var p in new[] { "Flow MP", "ADDITIONAL FLOW" })
                 {
                     Assert.Equal(0.18, Ls(doc, b + 4, p), 6);   // FCU1, tag on its type with an annotation
-                    Assert.Equal(0.24, Ls(doc, b + 5, p), 6);
+                    Assert.Equal(0.24, Ls(doc, b + 5, p), 6);   // FCU-C, on the flex pipe
                     Assert.Equal(0.42, Ls(doc, b + 2, p), 6);
                     Assert.Equal(0, Ls(doc, b, p), 6);          // the riser is left alone
                 }
@@ -74,7 +79,7 @@ namespace VelreRel.Tests
             string dlg = StandIn.Dialogs.Last();
             Assert.Contains("FCUs used: 2     networks: 2", dlg);
             Assert.Contains("Supply total: 0.42 L/s     Return total: 0.42 L/s", dlg);
-            Assert.Contains("Written: 6 pipes + 0 flexible pipes", dlg);
+            Assert.Contains("Written: 4 pipes + 2 flexible pipes", dlg);
             Assert.Contains("'Flow MP' written: 6", dlg);
             Assert.DoesNotContain("! ", dlg);
         }
