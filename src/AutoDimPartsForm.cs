@@ -161,16 +161,16 @@ namespace VelreRel
                 _gap = new NumericUpDown(), s.GapMm, 50, 5000, 0, 50);
             Pair(rules, parts ? "Look for a column / wall up to (mm)" : "Look for a wall / column face up to (mm)", 58, 12,
                 _dist = new NumericUpDown(), s.MaxDistMm, 100, 10000, 0, 100);
-            Pair(rules, parts ? "Column may sit beside the chain up to (mm)" : "Structural face may sit beside the pipes up to (mm)", 90, 12,
+            Pair(rules, parts ? "Column may sit beside the chain up to (mm)" : "Structural face may sit beside pipes up to (mm)", 90, 12,
                 _margin = new NumericUpDown(), s.StrMarginMm, 0, 5000, 0, 100);
             if (parts) Pair(rules, "Skip pipe pieces shorter than (mm)", 122, 12,
                 _minlen = new NumericUpDown(), s.MinLenMm, 0, 5000, 0, 50);
             Pair(rules, "Parallel within (deg)", 154 - dy, 12,
-                _ang = new NumericUpDown(), s.AngTol, 0.05, 5, 2, 0.05M);
-            // This field shares row 154 with the angle field, so its label is narrowed to 150 to
-            // fit the right half.
+                _ang = new NumericUpDown(), s.AngTol, 0.05, 5, 2, 0.05M, 200);
+            // This field shares row 154 with the angle field, whose box ends at 286, so its label
+            // starts at 290 and is narrowed to 180 to fit the right half.
             Pair(rules, "Slanted pipes up to (deg)", 154 - dy, 290,
-                _skew = new NumericUpDown(), s.SkewTol, 0, 30, 1, 1, 150);
+                _skew = new NumericUpDown(), s.SkewTol, 0, 30, 1, 1, 180);
 
             // BUTTONS
             Button ok = new Button { Text = "DIM", DialogResult = DialogResult.OK };
