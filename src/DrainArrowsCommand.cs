@@ -125,7 +125,7 @@ namespace VelreRel
                 int c;
                 typeCount[tok] = typeCount.TryGetValue(tok, out c) ? c + 1 : 1;
             }
-            List<string> types = (from v in new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
+            List<string> planNames = (from v in new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
                                   where IsPlan(v) select v.Name).Distinct().OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
             List<string> setNames = (from s in new FilteredElementCollector(doc).OfClass(typeof(ViewSheetSet)).Cast<ViewSheetSet>()
                                      select s.Name).OrderBy(x => x).ToList();
@@ -133,7 +133,7 @@ namespace VelreRel
             DrainArrowsSettings cfg = DrainArrowsSettings.Load(Water);
             if (LinkFirst && linkByType.Count > 0) cfg.FromLink = true;
             using (DrainArrowsForm frm = new DrainArrowsForm(cfg, fams, typeCount, setNames, view, planNow, picked.Count, Water,
-                       linkByType.Keys.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList(), types))
+                       linkByType.Keys.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList(), planNames))
             {
                 if (frm.ShowDialog() != System.Windows.Forms.DialogResult.OK) return Result.Cancelled;
                 cfg = frm.Result;
@@ -1016,7 +1016,7 @@ namespace VelreRel
                 // An end counts as open when it touches a source, leaves the view, is free, or has
                 // no neighbour and no fixture.
                 for (int k = 0; k < 2; k++)
-                    if (nd.EndNb[k].Contains(-1) || nd.EndFlag[k] == "out" || nd.EndFlag[k] == "free" || (nd.EndNb[k].Count == 0 && nd.EndFlag[k] != "fixture")) open = true;
+                    if (nd.EndNb[k].Contains(SINK) || nd.EndFlag[k] == "out" || nd.EndFlag[k] == "free" || (nd.EndNb[k].Count == 0 && nd.EndFlag[k] != "fixture")) open = true;
                 // A tall pipe next to an angle valve is a drop to the valve, not a riser, so it is
                 // left out.
                 if (open && nd.Len >= riserLen && !NearAngle(kv.Key)) risers.Add(kv.Key);
@@ -1069,7 +1069,7 @@ namespace VelreRel
                         }
                         // Every end that leads out of the view becomes a source end, so distances
                         // start from there.
-                        foreach (long p in starts) foreach (int k in OutEnds(p)) N[p].EndNb[k].Add(-1);
+                        foreach (long p in starts) foreach (int k in OutEnds(p)) N[p].EndNb[k].Add(SINK);
                         if (starts.Count > 0)
                         {
                             // Vertical feeds are only counted in the report. Feeds from pipes
@@ -1102,7 +1102,7 @@ namespace VelreRel
                             double best = double.PositiveInfinity;
                             // Water: an end touching a source scores -1. With the larger-distance
                             // rule, the head then goes to the other end.
-                            foreach (long n2 in nd.EndNb[k]) best = Math.Min(best, n2 == -1 ? -1 : Get(dist, n2));
+                            foreach (long n2 in nd.EndNb[k]) best = Math.Min(best, n2 == SINK ? -1 : Get(dist, n2));
                             d[k] = best;
                             // A free water end with no neighbour is listed as a branch end not at
                             // a valve or fixture.
@@ -1325,7 +1325,7 @@ namespace VelreRel
                                 }
                                 // The -1 marker on the end makes the distance search treat that
                                 // end as touching the source.
-                                if (seed) { seeds.Add(i); if (k >= 0) nd.EndNb[k].Add(-1); }
+                                if (seed) { seeds.Add(i); if (k >= 0) nd.EndNb[k].Add(SINK); }
                                 else if (Water) { nd.Outside = true; if (vert) nd.OutVert = true; if (k >= 0 && nd.EndNb[k].Count == 0) nd.EndFlag[k] = "out"; }
                                 else if (k >= 0 && nd.EndNb[k].Count == 0 && nd.EndFlag[k] == null) nd.EndFlag[k] = "open";
                             }
@@ -1438,7 +1438,7 @@ namespace VelreRel
             var seen = new HashSet<long> { me };
             var st = new Stack<KeyValuePair<long, int>>();
             // The -1 source marker is not a node and is skipped.
-            foreach (long s in starts) if (s != -1 && N.ContainsKey(s)) st.Push(new KeyValuePair<long, int>(s, 0));
+            foreach (long s in starts) if (s != SINK && N.ContainsKey(s)) st.Push(new KeyValuePair<long, int>(s, 0));
             while (st.Count > 0)
             {
                 KeyValuePair<long, int> cur = st.Pop();
@@ -1529,7 +1529,7 @@ namespace VelreRel
                         {
                             // The chosen end gets the source marker, so the distance search can
                             // start from it.
-                            N[low].EndNb[lowK].Add(-1);
+                            N[low].EndNb[lowK].Add(SINK);
                             starts.Add(low);
                             openFlow = true;
                             fallbacks.Add("open end of pipe " + Raw(low) + " at level " + Math.Round(lowZ * MM) + " mm");
@@ -1543,8 +1543,8 @@ namespace VelreRel
                         // An end that touches a source directly carries the -1 marker, so it
                         // scores -1. That is below the 0 a seed pipe itself gets, so a direct
                         // touch always wins.
-                        foreach (long n in nd.EndNb[0]) d0 = Math.Min(d0, n == -1 ? -1 : Get(dist, n));
-                        foreach (long n in nd.EndNb[1]) d1 = Math.Min(d1, n == -1 ? -1 : Get(dist, n));
+                        foreach (long n in nd.EndNb[0]) d0 = Math.Min(d0, n == SINK ? -1 : Get(dist, n));
+                        foreach (long n in nd.EndNb[1]) d1 = Math.Min(d1, n == SINK ? -1 : Get(dist, n));
 
                         // Example: an end next to a fitting 3 ft from the down pipe beats the
                         // other end at 7 ft, so the arrow head goes to the 3 ft end.
