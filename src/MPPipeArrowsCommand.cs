@@ -148,21 +148,21 @@ namespace VelreRel
 
             // systems and sheet sets are read for the dialog
             Dictionary<string, int> systems = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            int chw = 0, chrr = 0;
+            int chwSupply = 0, chwReturn = 0;
             foreach (Pipe p in new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Cast<Pipe>())
             {
                 foreach (string s in SlopeTagCommand.Tokens(SlopeTagCommand.Abbr(p)).Distinct())
                 {
                     int c; systems[s] = systems.TryGetValue(s, out c) ? c + 1 : 1;
                 }
-                if (IsChw(p)) { char w = Side(p); if (w == 'S') chw++; else if (w == 'R') chrr++; }
+                if (IsChw(p)) { char w = Side(p); if (w == 'S') chwSupply++; else if (w == 'R') chwReturn++; }
             }
 
             List<string> sets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheetSet))
                                     .Cast<ViewSheetSet>().Select(v => v.Name).OrderBy(x => x).ToList();
 
             S = MPPipeArrowsSettings.Load();
-            using (MPPipeArrowsForm frm = new MPPipeArrowsForm(S, fams, systems, chw, chrr, sets, view, planView, picked.Count))
+            using (MPPipeArrowsForm frm = new MPPipeArrowsForm(S, fams, systems, chwSupply, chwReturn, sets, view, planView, picked.Count))
             {
                 if (frm.ShowDialog() != DialogResult.OK) return Result.Cancelled;
                 S = frm.Result;
@@ -1444,7 +1444,7 @@ namespace VelreRel
             if (unknown.Count > 0)
             {
                 Say("---- PIPES WITH NO ARROW - direction unknown: " + unknown.Count);
-                foreach (KeyValuePair<long, string> kv2 in unknown.OrderBy(k => k.Value).ThenBy(k => k.Key)) { long nd = kv2.Key; Say(nd + " | " + kv2.Value); }
+                foreach (KeyValuePair<long, string> kv2 in unknown.OrderBy(k => k.Value).ThenBy(k => k.Key)) Say(kv2.Key + " | " + kv2.Value);
                 Say("");
             }
             if (slopeAgainst.Count > 0)
