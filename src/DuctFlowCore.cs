@@ -435,7 +435,7 @@ namespace VelreRel
         {
             var t = new DTree { Roots = roots };
             var seen = new HashSet<long>(roots);
-            var assigned = new HashSet<long>(roots);          // the roots
+            var rootSet = new HashSet<long>(roots);          // the roots
             foreach (var r in roots) t.RootOf[r] = r;
             var q = new Queue<long>(roots);
             var loops = new HashSet<Tuple<long,long>>();                 // whatever the tree left over: each link once
@@ -454,7 +454,7 @@ namespace VelreRel
                         long pm; bool mIsParent = t.Parent.TryGetValue(m, out pm) && pm == n;
                         // Each extra link is met from both ends; Key stores it once.
                         if (!parentIsM && !mIsParent                     // not a tree link
-                         && !(assigned.Contains(n) && assigned.Contains(m)))  // not between two roots
+                         && !(rootSet.Contains(n) && rootSet.Contains(m)))  // not between two roots
                             loops.Add(Key(n, m));
                         continue;
                     }
