@@ -163,9 +163,8 @@ namespace VelreRel
             List<Seg> outp = new List<Seg>();
             foreach (Seg s in LeadSegs)
             {
-                Seg q = s;
-                if (Math.Min(q.A.X, q.B.X) - r <= pt.X && pt.X <= Math.Max(q.A.X, q.B.X) + r
-                    && Math.Min(q.A.Y, q.B.Y) - r <= pt.Y && pt.Y <= Math.Max(q.A.Y, q.B.Y) + r) outp.Add(q);
+                if (Math.Min(s.A.X, s.B.X) - r <= pt.X && pt.X <= Math.Max(s.A.X, s.B.X) + r
+                    && Math.Min(s.A.Y, s.B.Y) - r <= pt.Y && pt.Y <= Math.Max(s.A.Y, s.B.Y) + r) outp.Add(s);
             }
             return outp;
         }
@@ -360,16 +359,15 @@ namespace VelreRel
             };
             // reach spans the farthest ring's column in each axis, so the filtered lists cover
             // every trial head position.
-            double reach = COLGAP + cw + ch + 10 * Math.Max(stepx, stepy) + Pm(40);
+            double reach = COLGAP + cw + ch + Rings * Math.Max(stepx, stepy) + Pm(40);
             Box nb = new Box(minx - reach, miny - reach, maxx + reach, maxy + reach);
             // Only nearby obstacles can clash, so pre-filter them once.
             List<Obs> pl = Near(Placed, nb), sf = Near(soft, nb), pt = Near(points, nb), ml = Near(model, nb);
             List<Seg> prev = new List<Seg>();
             foreach (Seg s in LeadSegs)
             {
-                Seg q = s;
-                Box sb = new Box(Math.Min(q.A.X, q.B.X), Math.Min(q.A.Y, q.B.Y), Math.Max(q.A.X, q.B.X), Math.Max(q.A.Y, q.B.Y));
-                if (sb.Hits(nb)) prev.Add(q);
+                Box sb = new Box(Math.Min(s.A.X, s.B.X), Math.Min(s.A.Y, s.B.Y), Math.Max(s.A.X, s.B.X), Math.Max(s.A.Y, s.B.Y));
+                if (sb.Hits(nb)) prev.Add(s);
             }
             int foundRing = -1;
             for (int ring = 0; ring < Rings; ring++)
@@ -394,18 +392,18 @@ namespace VelreRel
                         List<Cand> cand = BuildColumn(q, edge, sgn, top);
                         if (cand == null) continue;
                         List<Obs> heads = cand.Select(c => new Obs(c.Rect)).ToList();
-                        bool ok = false;
-                        // ok marks a rejection: a head on placed text or a point marker, or a
+                        bool rejected = false;
+                        // The column is rejected for a head on placed text or a point marker, or a
                         // leader through another head of the same column.
-                        foreach (Cand c in cand) if (Clashes(c.Rect, pl) || Clashes(c.Rect, pt)) { ok = true; break; }
-                        if (!ok)
-                            for (int k = 0; k < cand.Count && !ok; k++)
+                        foreach (Cand c in cand) if (Clashes(c.Rect, pl) || Clashes(c.Rect, pt)) { rejected = true; break; }
+                        if (!rejected)
+                            for (int k = 0; k < cand.Count && !rejected; k++)
                             {
                                 List<Obs> others = new List<Obs>();
                                 for (int kk = 0; kk < heads.Count; kk++) if (kk != k) others.Add(heads[kk]);
-                                if (Clashes(cand[k].Leads, others)) ok = true;
+                                if (Clashes(cand[k].Leads, others)) rejected = true;
                             }
-                        if (ok) continue;
+                        if (rejected) continue;
                         if (cand.Any(c => Clashes(c.Leads, pl) || Clashes(c.Rect, sf))) continue;
                         // Cost is 2 per ring and 2 per crossing inside the column. It adds
                         // CrossEarlierPenalty per crossing of an earlier leader and ModelPenalty
