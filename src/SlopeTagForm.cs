@@ -102,8 +102,7 @@ namespace VelreRel
 
             // -- the tag ----------------------------------------------------
 
-            var FamilyNames = families.Keys.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
-            var fams = FamilyNames;
+            var fams = families.Keys.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
             // The choice order is the family used last time (ignoring case), then the first family
             // with "slope" in its name, then the first family, then an empty name.
             string cur = fams.FirstOrDefault(x => string.Equals(x, s.TagFamily, StringComparison.OrdinalIgnoreCase))
