@@ -39,7 +39,7 @@ namespace VelreRel
                 return Result.Cancelled;
             }
 
-            // Multi-category tags (as the duct twin names them) can tag every kind.
+            // Multi-category tags, as DuctTagCommand uses them, can tag every kind.
             BuiltInCategory multi = (BuiltInCategory)(-2005022);
             var pipeTags = Symbols(doc, BuiltInCategory.OST_PipeTags, BuiltInCategory.OST_FlexPipeTags, multi);
             var equipTags = Symbols(doc, (BuiltInCategory)(-2005009), multi);

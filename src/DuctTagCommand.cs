@@ -23,7 +23,7 @@ namespace VelreRel
         /// <summary>
         /// Dividing millimetres by this gives feet: 100 / 304.8 = 0.328 ft.
         /// </summary>
-        private const double MM = 304.8;        // 1 mm in feet
+        private const double MM = 304.8;        // mm in 1 ft
         /// <summary>
         /// cos 5 degrees is about 0.9962. Classify compares rise/length against it.
         /// </summary>
@@ -60,7 +60,7 @@ namespace VelreRel
                 catch { }
             }
             // A symbol can be collected under more than one category (every list includes
-            // bicRect), so duplicates by key are dropped and the list is sorted by key.
+            // bicMulti), so duplicates by key are dropped and the list is sorted by key.
             return all.GroupBy(AutoTagCommand.SymKey).Select(g => g.First()).OrderBy(AutoTagCommand.SymKey).ToList();
         }
 
@@ -85,12 +85,12 @@ namespace VelreRel
                 return Result.Cancelled;
             }
 
-            BuiltInCategory bicRect = (BuiltInCategory)(-2005022);
-            var symD = Symbols(doc, BuiltInCategory.OST_DuctTags, bicRect);
-            var symF = Symbols(doc, BuiltInCategory.OST_FlexDuctTags, BuiltInCategory.OST_DuctTags, bicRect);
-            var symA = Symbols(doc, BuiltInCategory.OST_DuctAccessoryTags, bicRect);
-            var symT = Symbols(doc, BuiltInCategory.OST_DuctTerminalTags, bicRect);
-            var symE = Symbols(doc, (BuiltInCategory)(-2005009), bicRect);
+            BuiltInCategory bicMulti = (BuiltInCategory)(-2005022);
+            var symD = Symbols(doc, BuiltInCategory.OST_DuctTags, bicMulti);
+            var symF = Symbols(doc, BuiltInCategory.OST_FlexDuctTags, BuiltInCategory.OST_DuctTags, bicMulti);
+            var symA = Symbols(doc, BuiltInCategory.OST_DuctAccessoryTags, bicMulti);
+            var symT = Symbols(doc, BuiltInCategory.OST_DuctTerminalTags, bicMulti);
+            var symE = Symbols(doc, (BuiltInCategory)(-2005009), bicMulti);
 
             if (symD.Count + symF.Count + symA.Count + symT.Count + symE.Count == 0)
             {
@@ -347,7 +347,7 @@ namespace VelreRel
                 // their flows (when both are known) differ by no more than FlowTolLs, and their
                 // facing ends differ in height by no more than elevTol. Each refusal is counted as
                 // a break. Pairs already in the same section return without being counted.
-                Action<long, long> p1st = (k1, k2) =>
+                Action<long, long> tryMerge = (k1, k2) =>
                 {
                     long r = findRoot(k1), r2 = findRoot(k2); if (r == r2) return;
                     if (skey[k1] != skey[k2]) { breaks["size"]++; return; }
@@ -369,7 +369,7 @@ namespace VelreRel
                             if (kv.Key >= nid) continue;
                             // two ducts joined directly at an angle start a new tag
                             if (!parallel(kv.Value, hid[nid])) { breaks["branch"]++; continue; }
-                            p1st(kv.Key, nid);
+                            tryMerge(kv.Key, nid);
                             continue;
                         }
                         long nc = CatOf(n);
@@ -391,12 +391,12 @@ namespace VelreRel
                     // With more than two connectors (tee, cross), only colinear ducts merge, so
                     // the straight run continues and the side outlet starts a new tag.
                     // Two-connector fittings such as elbows and transitions can join any pair,
-                    // subject to p1st.
+                    // subject to tryMerge.
                     bool wyed = Conns(ft.Value).Count > 2;
                     for (int i = 0; i < fb.Count; i++) for (int j = i + 1; j < fb.Count; j++)
                     {
                         if (wyed && !colinear(hid[fb[i]], hid[fb[j]])) { breaks["branch"]++; continue; }
-                        p1st(fb[i], fb[j]);
+                        tryMerge(fb[i], fb[j]);
                     }
                 }
 
