@@ -124,14 +124,14 @@ namespace VelreRel
             _align.Checked = s.AlignPass;
             layout.Controls.Add(_align);
 
-            var psi = Group("Pipes", 500, 94);
-            Pair(psi, "Shortest pipe (model mm)", 24, out _minLen, s.MinLenMm, 0, 10000, 0);
-            Pair(psi, "Riser tolerance (model mm)", 24, out _riserTol, s.RiserTolMm, 1, 2000, 0, 318);
-            Label(psi, "Drainage words", 60);
+            var pipes = Group("Pipes", 500, 94);
+            Pair(pipes, "Shortest pipe (model mm)", 24, out _minLen, s.MinLenMm, 0, 10000, 0);
+            Pair(pipes, "Riser tolerance (model mm)", 24, out _riserTol, s.RiserTolMm, 1, 2000, 0, 318);
+            Label(pipes, "Drainage words", 60);
             _drain = new TextBox();
             _drain.SetBounds(190, 56, 410, 24);
             _drain.Text = s.DrainWords;
-            psi.Controls.Add(_drain);
+            pipes.Controls.Add(_drain);
 
             var ok = new Button();
             ok.SetBounds(400, 606, 105, 32);
