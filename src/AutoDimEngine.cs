@@ -969,10 +969,10 @@ namespace VelreRel
                                 || !ReferenceEquals(c, it.Chosen)).Select(c => c.Ref));
                         }
                         foreach (var r in rs) {
-                            var two = new List<Pair>(th) { new Pair(it, r) };
-                            if (two.Count < 2) { th = two; break; }
-                            var td = MkPairs(A, B, p, two);
-                            if (td != null) { doc.Delete(td.Id); th = two; break; }
+                            var trial = new List<Pair>(th) { new Pair(it, r) };
+                            if (trial.Count < 2) { th = trial; break; }
+                            var td = MkPairs(A, B, p, trial);
+                            if (td != null) { doc.Delete(td.Id); th = trial; break; }
                         }
                     }
                     return th;
@@ -1053,8 +1053,8 @@ namespace VelreRel
             viewDims++;
             if (detailUsed) viewLines++;
             int pn = used.Count(x => !x.E.IsWall);
-            Func<Ent, string> f2 = w => w == null ? "-" : (w.Struct ? "STR" : "ARCH");
-            string line = label + ": " + pn + " pipe(s), faces " + f2(lo) + " / " + f2(hi)
+            Func<Ent, string> faceKind = w => w == null ? "-" : (w.Struct ? "STR" : "ARCH");
+            string line = label + ": " + pn + " pipe(s), faces " + faceKind(lo) + " / " + faceKind(hi)
                 + "   id " + Id(nd.Id) + "   values " + string.Join(" ",
                     Values(nd).Select(v => (Math.Round(v / MM).ToString(CultureInfo.InvariantCulture))));
             if (detailUsed) line += "   ON DRAWING LINES (will not follow if the pipes move)";
@@ -1149,13 +1149,13 @@ namespace VelreRel
         // dimensions and lines stay
         void ClearOld()
         {
-            int kept = 0, cleared = 0;
+            int removed = 0, cleared = 0;
             foreach (var d in new FilteredElementCollector(doc, view.Id)
                         .OfClass(typeof(Dimension)).ToElements()) {
                 // Any element that carries an entity of this schema counts as the tool's, whatever
                 // its field holds.
                 if (!IsMarked(d)) continue;
-                try { doc.Delete(d.Id); kept++; } catch { }
+                try { doc.Delete(d.Id); removed++; } catch { }
             }
             // the drawing lines left in the view
             foreach (var e in new FilteredElementCollector(doc, view.Id)
@@ -1163,11 +1163,11 @@ namespace VelreRel
                 if (!IsMarked(e)) continue;
                 try { doc.Delete(e.Id); cleared++; } catch { }
             }
-            if (kept + cleared > 0) Say("   old AUTO DIM output removed: "
-                + kept + " dimension(s), " + cleared + " drawing line(s)");
+            if (removed + cleared > 0) Say("   old AUTO DIM output removed: "
+                + removed + " dimension(s), " + cleared + " drawing line(s)");
             // OldRemoved counts dimensions only; removed drawing lines go to the report line
             // alone.
-            OldRemoved += kept;
+            OldRemoved += removed;
         }
         // the dimensions still in the view are the user's: they stay,
         // their texts are not moved, and they are obstacles for the new ones
@@ -1523,8 +1523,8 @@ namespace VelreRel
                             U = best.Item3; V = best.Item4;
                         } else if (isSection) { U = XYZ.BasisX; V = XYZ.BasisY; }
                         else {
-                            var rrgt = ToF(v.RightDirection);
-                            U = new XYZ(rrgt.X, rrgt.Y, 0).Normalize(); V = new XYZ(-U.Y, U.X, 0);
+                            var right = ToF(v.RightDirection);
+                            U = new XYZ(right.X, right.Y, 0).Normalize(); V = new XYZ(-U.Y, U.X, 0);
                         }
                         double maxr = pts.Max(r => r.Item1.R);
                         var rf = GatherFaces(pts.Min(r => r.Item1.Pt.X) - MAXD,
