@@ -329,9 +329,9 @@ namespace VelreRel
                     // report is still saved.
                     if (t.HasStarted() && !t.HasEnded()) t.RollBack();
                     Say("STOPPED: " + x.Message);
-                    string done = WriteReport();
+                    string rp = WriteReport();
                     TaskDialog.Show(savedTitle, "Stopped: " + x.Message +
-                        (done.Length > 0 ? "\n\nReport: " + done : ""));
+                        (rp.Length > 0 ? "\n\nReport: " + rp : ""));
                     return Result.Failed;
                 }
 
@@ -357,15 +357,15 @@ namespace VelreRel
         {
             // Maps the category values to the words used in messages. Any other category shows its
             // enum name.
-            switch ((long)c)
+            switch (c)
             {
-                case -2008044:
+                case BuiltInCategory.OST_PipeCurves:
                     return "pipes";
-                case -2008050:
+                case BuiltInCategory.OST_FlexPipeCurves:
                     return "flex pipes";
-                case -2008000:
+                case BuiltInCategory.OST_DuctCurves:
                     return "ducts";
-                case -2008020:
+                case BuiltInCategory.OST_FlexDuctCurves:
                     return "flex ducts";
                 default:
                     return c.ToString();
@@ -557,7 +557,7 @@ namespace VelreRel
 
         protected override Row Calc(Element e)
         {
-            double fu = Num(e, "FLOW DU");
+            double flow = Num(e, "FLOW DU");
             double dr = Num(e, "Diameter");
 
             Row r = new Row();
@@ -566,14 +566,14 @@ namespace VelreRel
             // Width and Height.
             if (dr > 0)
             {
-                CalcCore.DuctRound(dr, fu, out v, out rl);
-                r.Inputs = "D " + F(dr, 0) + " mm, " + F(fu, 1) + " L/s";
+                CalcCore.DuctRound(dr, flow, out v, out rl);
+                r.Inputs = "D " + F(dr, 0) + " mm, " + F(flow, 1) + " L/s";
             }
             else
             {
                 double w = Num(e, "Width"), h = Num(e, "Height");
-                CalcCore.DuctRect(w, h, fu, out v, out rl);
-                r.Inputs = F(w, 0) + "x" + F(h, 0) + " mm, " + F(fu, 1) + " L/s";
+                CalcCore.DuctRect(w, h, flow, out v, out rl);
+                r.Inputs = F(w, 0) + "x" + F(h, 0) + " mm, " + F(flow, 1) + " L/s";
             }
             r.V = v; r.Loss = rl;
             return r;

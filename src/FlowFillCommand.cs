@@ -284,7 +284,7 @@ namespace VelreRel
                     + kind(other) + " " + other + " [" + SysName(el[other]) + "]"
                     + "  <-- if this is not a real bypass, the System of one of them is wrong");
             }
-            int f2 = 0;
+            int shown = 0;
             foreach (long n in comp)
             {
                 foreach (var conn in Conns(el[n]))
@@ -299,7 +299,7 @@ namespace VelreRel
                         if (cat != CAT_PIPE && cat != CAT_FLEX && cat != CAT_FIT && cat != CAT_ACC) continue;
                         // At most six "continues into" lines are appended. Later matches are still
                         // counted but not printed.
-                        if (f2++ >= 6) continue;
+                        if (shown++ >= 6) continue;
                         bool hid = false;
                         // Hidden in the view or absent from the visible set is reported as not
                         // visible. Otherwise the neighbour is visible but was dropped by the
