@@ -227,7 +227,7 @@ namespace VelreRel
             var d = b - a;
             // |Z| of the unit direction above 0.9 means within about 25.8 degrees of vertical. A
             // zero-length curve is never vertical.
-            return d.GetLength() > 1e-6 && Math.Abs(d.Normalize().Z) > 0.9;
+            return d.GetLength() > 1e-6 && Math.Abs(d.Normalize().Z) > FlowFillSettings.VertZ;
         }
 
         private static double CurveLen(Element e)
@@ -629,7 +629,7 @@ namespace VelreRel
                 if (s.Unsolved > 0) sb.AppendLine("Networks skipped - no source: " + s.Unsolved);
                 if (s.Loops > 0) sb.AppendLine("Closed loops (path not right): " + s.Loops);
                 if (s.TypesSet > 0) sb.AppendLine("Pipes given the System Type of their path: " + s.TypesSet + " - list in the report");
-                if (s.Fix > 0) sb.AppendLine("Connections to fix (> " + F0(3) + " mm): " + s.Fix + " - ids in the report");
+                if (s.Fix > 0) sb.AppendLine("Connections to fix (> " + F0(FlowFillSettings.ReportGapMm) + " mm): " + s.Fix + " - ids in the report");
                 sb.AppendLine("'Flow MP' written: " + s.Written2 + " (pipes + flex)");
                 if (s.NoParam > 0) sb.AppendLine("Pipes without 'ADDITIONAL FLOW' (skipped): " + s.NoParam);
                 if (s.NoParam2 > 0) sb.AppendLine("Pipes without 'Flow MP' (skipped): " + s.NoParam2);
@@ -783,7 +783,7 @@ namespace VelreRel
                         var best = votes.OrderByDescending(v => v.Value).First();
                         // Needs at least three votes and a strict lead. Example: {A:3, B:1} sets
                         // A, {A:3, B:3} skips, and {A:2} skips.
-                        if (best.Value < 3 || (votes.Count > 1 && votes.Values.OrderByDescending(v => v).Skip(1).First() == best.Value))
+                        if (best.Value < FlowFillSettings.TypeVotes || (votes.Count > 1 && votes.Values.OrderByDescending(v => v).Skip(1).First() == best.Value))
                         {
                             notes.Add("   [skip] " + Id(blank) + label + ": path not clear ("
                                 + string.Join(", ", votes.Select(v => names[v.Key] + " x" + v.Value)) + ")");
@@ -847,8 +847,8 @@ namespace VelreRel
             var sum = new Summary();
             // Gap tolerance and join distance are both in mm. A gap of 0 or less disables
             // bridging.
-            double gapMm = 30;
-            double joinMm = 500;
+            double gapMm = FlowFillSettings.GapMm;
+            double joinMm = FlowFillSettings.JoinMm;
             Say("RES G2 MP FLOW FILL   " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
             Say("View: " + view.Name);
             Say("System filter: include [" + string.Join(", ", FlowFillSettings.Include) + "]   exclude [" + string.Join(", ", FlowFillSettings.Exclude) + "]");
@@ -900,9 +900,9 @@ namespace VelreRel
                 try { dia = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble() * MM; } catch { }
                 // Example: a vertical pipe 0.5 ft across (152.4 mm) and 4 ft long (1219 mm) is a
                 // riser. Both limits are strict, so 100 mm exactly is not.
-                if (dia > 100 && CurveLen(pipe) * MM > 1000) risers.Add(id);
+                if (dia > FlowFillSettings.RiserDiaMm && CurveLen(pipe) * MM > FlowFillSettings.RiserLenMm) risers.Add(id);
             }
-            Say("Risers (vertical, dia > " + F0(100) + " mm, length > " + F0(1000) + " mm): " + risers.Count);
+            Say("Risers (vertical, dia > " + F0(FlowFillSettings.RiserDiaMm) + " mm, length > " + F0(FlowFillSettings.RiserLenMm) + " mm): " + risers.Count);
 
             // connections inside the view, and elements that continue outside it
             var adj = new Dictionary<long, HashSet<long>>();
@@ -1141,7 +1141,7 @@ namespace VelreRel
                     }
                     // Example: flex ends 0.9 ft and 5.2 ft from the connector give 274 mm and are
                     // taken. The nearest end must be within 1500 mm.
-                    if (best != 0 && bestD * MM <= 1500)
+                    if (best != 0 && bestD * MM <= FlowFillSettings.FlexMm)
                     {
                         hits.Add(best);
                         taken.Add(best);
@@ -1149,7 +1149,7 @@ namespace VelreRel
                     }
                     else
                     {
-                        fcu.Notes.Add(sd + ": no free flex within " + F0(1500) + " mm");
+                        fcu.Notes.Add(sd + ": no free flex within " + F0(FlowFillSettings.FlexMm) + " mm");
                     }
                 }
                 // An FCU that found no flex on either side and had no hits carries no flow.
@@ -1211,7 +1211,7 @@ namespace VelreRel
             {
                 // Only pipe-to-pipe bridged gaps over 3 mm are listed. FCU gaps and gaps touching
                 // pruned elements are not.
-                if (gap.A < 0 || gap.B < 0 || !(gap.D * MM > 3) || pruned.Contains(gap.A) || pruned.Contains(gap.B)) continue;
+                if (gap.A < 0 || gap.B < 0 || !(gap.D * MM > FlowFillSettings.ReportGapMm) || pruned.Contains(gap.A) || pruned.Contains(gap.B)) continue;
                 fixes.Add(Tuple.Create(gap.D * MM, "   " + F0(gap.D * MM).PadLeft(4) + " mm  " + kind(gap.A) + " " + gap.A + " <-> "
                     + kind(gap.B) + " " + gap.B + "  (" + (gap.How == "body" ? "onto pipe body, no tee" : "not connected") + " - bridged by the tool)"));
             }
@@ -1480,7 +1480,7 @@ namespace VelreRel
             if (notReached.Count > 0) sum.Warnings.Add(notReached.Count + " FCU side(s) do not reach a riser - see the report");
 
             Say(new string('-', 60));
-            Say("CONNECTIONS TO FIX (connectors more than " + F0(3) + " mm apart): " + fixes.Count);
+            Say("CONNECTIONS TO FIX (connectors more than " + F0(FlowFillSettings.ReportGapMm) + " mm apart): " + fixes.Count);
             foreach (var fix in fixes.OrderByDescending(x => x.Item1)) Say(fix.Item2);
 
             // write the flow
@@ -1511,7 +1511,7 @@ namespace VelreRel
                 {
                     kinds2.Add(ParamKind(mp));
                     string err;
-                    try { err = WriteFlow(mp, value, 2); }
+                    try { err = WriteFlow(mp, value, FlowFillSettings.Decimals); }
                     catch (Exception ex) { err = ex.Message.Split('\n')[0]; }
                     if (err != null) failures.Add("pipe " + id + " (Flow MP): " + err);
                     else written2++;
@@ -1528,7 +1528,7 @@ namespace VelreRel
                 }
                 kinds.Add(ParamKind(target));
                 string err2;
-                try { err2 = WriteFlow(target, value, 2); }
+                try { err2 = WriteFlow(target, value, FlowFillSettings.Decimals); }
                 catch (Exception ex) { err2 = ex.Message.Split('\n')[0]; }
                 if (err2 != null)
                 {
