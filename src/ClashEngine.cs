@@ -26,7 +26,7 @@ namespace VelreRel
         private Dictionary<string, RevitLinkInstance> _links;
 
         public Document Doc;
-        public const double VolEps = 1e-6; // ft3  (about 28 cm3)
+        public const double VolEps = 1e-6; // ft3  (about 0.028 cm3)
         public const double Ft3ToCm3 = 28316.8466;
         private const double ClearLod = 0.8;
         private const double ClearMargin = 0.0016404199475065617; // 0.5 mm in feet
@@ -75,7 +75,7 @@ namespace VelreRel
         /// <summary>
         /// A tracking file counts only with format version 2 and the same document identity.
         /// </summary>
-        public bool StateOk(ClashState s) { return s != null && s.Ver == 2 && s.DocId == DocId; }
+        public bool StateOk(ClashState s) { return s != null && s.Ver == ClashState.Version && s.DocId == DocId; }
         // tracking file: OBNEVAN_Clash\<model title>_<hash>.json
         public string StateFileFor(string folder)
         {

@@ -128,8 +128,8 @@ public class ClashManagerForm : Form
 
         // --- toolbar: row 2 actions -------------------------------------------------------
         var bGo = Btn(row2, "GO TO CLASH", true, "Section box + select + zoom (or just click a row)");
-        var bRecAll = Btn(row2, "Recheck changed", false, "Re-test clashes whose elements you changed (+ the selected rows). Gone -> Resolved");
-        var bRecTest = Btn(row2, "Recheck all open", false, "Re-test every open clash");
+        var bRecChanged = Btn(row2, "Recheck changed", false, "Re-test clashes whose elements you changed (+ the selected rows). Gone -> Resolved");
+        var bRecOpen = Btn(row2, "Recheck all open", false, "Re-test every open clash");
         var bScan = Btn(row2, "SCAN NEW CLASHES", true, "Test elements you changed / drew since the report against other MEP (and links)");
         Chk(row2, _links, "+ links (STR/AR)", e.S.Links);
         var bFixed = Btn(row2, "Mark Fixed", false, null);
@@ -146,8 +146,8 @@ public class ClashManagerForm : Form
         bGo.Click += delegate { GoCurrent(); };
         // The selection is read now, on the UI thread at click time. The queued action runs later,
         // when Revit raises the external event.
-        bRecAll.Click += delegate { var k = SelectedKeys(); Request(delegate(UIApplication u) { Done(_e.Recheck(false, k)); }); };
-        bRecTest.Click += delegate { Request(delegate(UIApplication u) { Done(_e.Recheck(true, new List<string>())); }); };
+        bRecChanged.Click += delegate { var k = SelectedKeys(); Request(delegate(UIApplication u) { Done(_e.Recheck(false, k)); }); };
+        bRecOpen.Click += delegate { Request(delegate(UIApplication u) { Done(_e.Recheck(true, new List<string>())); }); };
         bScan.Click += delegate { Remember(); bool links = _links.Checked; Request(delegate(UIApplication u) { Done(_e.Scan(links)); }); };
         bFixed.Click += delegate { SetRecStatus("Fixed"); };
         bIgnore.Click += delegate { SetRecStatus("Ignored"); };
@@ -507,7 +507,7 @@ public class ClashManagerForm : Form
         }
         // Converts cubic feet to cubic centimetres (30.48³ = 28316.8466). Example: 0.01 becomes
         // 283.2 cm3.
-        if (r.BaseVol != null) { l.Add(""); l.Add("Overlap at report: " + (r.BaseVol.Value * 28316.8466).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " cm3"); }
+        if (r.BaseVol != null) { l.Add(""); l.Add("Overlap at report: " + (r.BaseVol.Value * ClashEngine.Ft3ToCm3).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " cm3"); }
         if (!string.IsNullOrEmpty(r.Problem)) l.Add("Problem: " + r.Problem);
         if (!string.IsNullOrEmpty(r.Note)) l.Add("Note: " + r.Note);
         // Only the last 8 history lines are shown; with 12 entries, the first 4 are skipped.
