@@ -431,8 +431,8 @@ namespace VelreRel
             double ux = d[0] / dl, uy = d[1] / dl;
             // offset of the box centre from the head, split along and across the pipe
             double vx = cx - h[0], vy = cy - h[1];
-            double long1 = vx * ux + vy * uy;           // projection on the pipe direction
-            double px = vx - long1 * ux, py = vy - long1 * uy;   // the part across the pipe
+            double along = vx * ux + vy * uy;           // projection on the pipe direction
+            double px = vx - along * ux, py = vy - along * uy;   // the part across the pipe
             // Below 1e-6 view units across the pipe, the box has no side to read and the caller
             // falls back to the Z-based default.
             if (Math.Sqrt(px * px + py * py) < 1e-6) return null;    // box centred on the head - no side to tell
@@ -441,12 +441,12 @@ namespace VelreRel
             // The across vector turned a quarter turn, (px, py) -> (py, -px). Its dot with the
             // downhill direction tells which way the arrow has to point, whichever side the box
             // sits on.
-            double sx = py, syq = -px;
+            double sx = py, sy = -px;
             // The screen direction towards the lower end. With equal Z it points to end 0.
             double[] down = UVVec(s1.Z < s0.Z ? s1 - s0 : s0 - s1);   // screen direction towards the low end
             // True means Right. XOR with flip, so the Flip option turns every answer round, both
             // for new tags and for corrected existing ones.
-            return (sx * down[0] + syq * down[1] > 0) != flip;
+            return (sx * down[0] + sy * down[1] > 0) != flip;
         }
 
         // one pass tags every ticked pipe of every link ----------------------
