@@ -151,7 +151,7 @@ namespace VelreRel
 
             // PickPoint needs a work plane. Every view except a plan gets one through the view
             // origin and facing the viewer if it has none.
-            bool out_ = !(view is ViewPlan);
+            bool needsWorkPlane = !(view is ViewPlan);
             SketchPlane oldSp = null;
             bool madeSp = false;
 
@@ -167,7 +167,7 @@ namespace VelreRel
                     try
                     {
                         targets = Prepare(ids, s, mm, notes);
-                        if (out_)
+                        if (needsWorkPlane)
                         {
                             oldSp = view.SketchPlane;
                             if (oldSp == null)

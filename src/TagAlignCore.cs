@@ -115,7 +115,7 @@ namespace VelreRel
                 {
                     // The elbow where the leg keeps the angle; never nearer the text than
                     // MinLanding (the element is on the text side, or too close).
-                    xb = tan > 1e-9 ? xEnd - dv / tan : (dv < Eps ? xEnd : double.NegativeInfinity);
+                    xb = tan > Eps ? xEnd - dv / tan : (dv < Eps ? xEnd : double.NegativeInfinity);
                     if (xb < xMin - Eps) { xb = xMin; sc.Clamped++; }
                 }
                 it.ElbowU = side * xb;
