@@ -262,9 +262,9 @@ namespace VelreRel
                         try
                         {
                             // The view's level is used when the pipe's level is not found.
-                            Level inst = doc.GetElement(it.Lvl) as Level ?? viewLevel;
-                            if (inst == null) throw new InvalidOperationException("no level for the support");
-                            FamilyInstance fi = doc.Create.NewFamilyInstance(new XYZ(it.X / F, it.Y / F, it.Z / F), sym, inst, StructuralType.NonStructural);
+                            Level level = doc.GetElement(it.Lvl) as Level ?? viewLevel;
+                            if (level == null) throw new InvalidOperationException("no level for the support");
+                            FamilyInstance fi = doc.Create.NewFamilyInstance(new XYZ(it.X / F, it.Y / F, it.Z / F), sym, level, StructuralType.NonStructural);
                             // Parameters are copied first. Width and Height are then set from the
                             // plan, and CopyParams never touches them.
                             if (src != null) CopyParams(src, fi);
